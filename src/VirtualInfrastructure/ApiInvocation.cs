@@ -4,20 +4,13 @@ using System.Runtime.Remoting.Messaging;
 using System.Threading;
 
 using VirtualInfrastructure.Events;
-using VirtualInfrastructure.Serialization;
 using VirtualInfrastructure.Utils;
 using VmomiSupport;
 using VmomiSupport.Services;
-using VmomiSupport.Support;
 
 using Vmomi;
 using Vmomi.Core;
-using Vmomi.Reflection;
-using Vmomi.Serialization;
-using VMODL = VmomiSupport.Core.Adapters;
-using Vmomi.Core.SOAP;
 using VmomiSupport.MetaTypes;
-using VirtualInfrastructure.MOProxies;
 
 
 namespace VirtualInfrastructure

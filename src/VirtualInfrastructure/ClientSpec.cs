@@ -13,6 +13,6 @@ namespace VirtualInfrastructure
 	    string ProductName {get; set;}
 	    string VersionNumber {get; set;}
 	    string InformalServerName {get; set;}
-		SoapServiceInfo SoapServiceInfo {get; set;}		
+		ISoapServiceInfo SoapServiceInfo {get; set;}		
     }
 }

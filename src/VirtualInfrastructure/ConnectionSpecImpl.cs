@@ -1,10 +1,8 @@
 using System;
 using System.Net;
-using VirtualInfrastructure.Serialization;
 
 using VirtualInfrastructure.Utils;
 using VpxClient.SSPI;
-using SP = VirtualInfrastructure.Config.ServiceConfig;
 
 
 namespace VirtualInfrastructure

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using VirtualInfrastructure.Utils;
 using Resource = VmomiSupport.Resource;
-using PrivilegeIds = VmomiSupport.PrivilegeIds;
-using Vmomi = VmomiSupport;
 
 namespace VirtualInfrastructure
 {

@@ -5,15 +5,10 @@ using System.Runtime.Remoting.Messaging;
 
 using VirtualInfrastructure.Events;
 using VirtualInfrastructure.Utils;
-using VmomiSupport.Support;
 
 using Vmomi;
-using Vmomi.Reflection;
-using VmomiSupport.Events;
-using VmomiSupport.Attributes;
 using VmomiSupport.Services;
 using VmomiSupport.Inventory;
-using VMODL = VmomiSupport.Core.Adapters;
 using VmomiSupport.MetaTypes;
 
 namespace VirtualInfrastructure

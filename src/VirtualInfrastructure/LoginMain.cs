@@ -6,7 +6,6 @@ using VirtualInfrastructure.Exceptions;
 using VirtualInfrastructure.Localization;
 using VmomiSupport;
 using VmomiSupport.Services;
-using VmomiSupport.Fault;
 using Strings = VmomiSupport.Strings;
 
 namespace VirtualInfrastructure
@@ -171,7 +170,7 @@ namespace VirtualInfrastructure
          thread.Start();
       }
 
-      public static void SetupMultiServiceGroup(VcServiceInternal service)
+      internal static void SetupMultiServiceGroup(VcServiceInternal service)
       {
          // Idempotent: a service that already has a group keeps it.
          if (service.MultiServiceGroup != null) {

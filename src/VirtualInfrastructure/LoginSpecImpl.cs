@@ -1,12 +1,10 @@
 using System;
 using System.Runtime.InteropServices;
-using VirtualInfrastructure.Serialization;
 
 using System.Security;
 using VirtualInfrastructure.Utils;
 using VmomiSupport.Services;
 using VpxClient.SSPI;
-using SP = VirtualInfrastructure.Config.ServiceConfig;
 
 
 namespace VirtualInfrastructure

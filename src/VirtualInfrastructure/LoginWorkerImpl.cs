@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Security;
 using VirtualInfrastructure.Exceptions;
-using Vmomi = VmomiSupport;
 
 namespace VirtualInfrastructure
 {

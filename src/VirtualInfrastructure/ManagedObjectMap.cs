@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using VirtualInfrastructure.Internal;
 using VirtualInfrastructure.Utils;
 using VmomiSupport;
 
@@ -9,8 +8,8 @@ namespace VirtualInfrastructure
    internal class ManagedObjectMap : ManagedObjectLookup
    {
       private TransportInternal mTransport;
-      private WeakMap<string, WeakReference<ManagedObject>> mMOs =
-         new WeakMap<string, WeakReference<ManagedObject>>();
+      private WeakMap<string, ManagedObject> mMOs =
+         new WeakMap<string, ManagedObject>();
 
       // --[ Construction ]---------------------------------
 
@@ -101,12 +100,8 @@ namespace VirtualInfrastructure
          {
             // 1 - Grab alive objects
             objects = new List<ManagedObject>(512);
-            foreach (KeyValuePair<string, WeakReference<ManagedObject>> entry in mMOs)
-               if (entry.Value.IsAlive) {
-                  ManagedObject mo = entry.Value.Target;
-                  if(mo != null)
-                     objects.Add(mo);
-               }
+            foreach (KeyValuePair<string, ManagedObject> entry in mMOs)
+               objects.Add(entry.Value);
 
             // 2 - Clean all
             mMOs.Clear();

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using Vmomi = VmomiSupport;
 
 namespace VirtualInfrastructure
 {
@@ -83,5 +82,9 @@ namespace VirtualInfrastructure
          mSnapshotPrivIds.Add(Vmomi.PrivilegeIds.VirtualMachine.State.RemoveSnapshot);
          mSnapshotPrivIds.Add(Vmomi.PrivilegeIds.VirtualMachine.State.RenameSnapshot);
       }
+
+      private ArrayList mVmConfigPrivIds;
+      private ArrayList mVmClonePrivIds;
+      private ArrayList mSnapshotPrivIds;
    }
 }

@@ -1,5 +1,5 @@
 using Vmomi;
-using Vmomi.Core.PropertyCollector;
+using static Vmomi.Core.PropertyCollector;
 using VmomiSupport;
 using VirtualInfrastructure;
 

@@ -32,6 +32,12 @@ namespace VirtualInfrastructure
 		PropertyCollector PropertyCollector { get; set; }
 		event InvocationListener MethodInvoked;
 		ManagedObjectMap ManagedObjectMap {get;}
+		/// <summary>
+		/// Makes the proxy for a managed object's guid.
+		/// </summary>
+		ManagedObject ConstructMO(string guid);
+		Utils.Diagnostics VIDebug {get;}
+		Utils.Logger Log {get;}
 		Cookie SessionCookie {get;}
 		TypeDomainConverter TypeDomainConverter {get;}
 	}

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using VirtualInfrastructure.VmodlSupport.Version;
 using VirtualInfrastructure.Utils;
 using SysExcep = System.Exception;
+using ReflectorFieldInfo = VmomiSupport.ReflectorFieldInfo;
 
 namespace VirtualInfrastructure {
    internal class TypeInfo {

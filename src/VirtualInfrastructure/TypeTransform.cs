@@ -167,9 +167,7 @@ namespace VirtualInfrastructure {
                if (classType == null) { continue; }
 
                FieldInfo[] methodNamesInfrAndStrings = mappingType.GetFields(METHODNAMES_BINDING);
-               // An empty field list stops the whole scan, not just this type, so later meta types
-               // in the array are left unmapped.
-               if (methodNamesInfrAndStrings == null || methodNamesInfrAndStrings.Length == 0) return;
+               if (methodNamesInfrAndStrings == null || methodNamesInfrAndStrings.Length == 0) continue;
                string VMODLTypeName = VmodlName(classType) + ".";
                foreach (FieldInfo fi in methodNamesInfrAndStrings) {
                   MethodName cMethodName = fi.GetValue(null) as MethodName;

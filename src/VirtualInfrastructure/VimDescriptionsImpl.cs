@@ -4,7 +4,7 @@ using System.Threading;
 
 using Vmomi;
 using Vmomi.Core;
-using Vmomi.Core.PropertyCollector;
+using static Vmomi.Core.PropertyCollector;
 using Vmomi.Event;
 using VirtualInfrastructure.Utils;
 

@@ -1,4 +1,3 @@
-using Vmomi=Vmomi;
 using VirtualInfrastructure;
 using VirtualInfrastructure.Utils;
 using MetaVmomi = VmomiSupport.MetaTypes.Vmomi;

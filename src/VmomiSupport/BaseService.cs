@@ -8,10 +8,8 @@ using System.Xml;
 using VirtualInfrastructure;
 using VirtualInfrastructure.Exceptions;
 using VirtualInfrastructure.Soap;
-using VirtualInfrastructure.Thunks;
 using VirtualInfrastructure.Updates;
 using VirtualInfrastructure.Utils;
-using VmomiSupport.Metadata;
 using VmomiSupport.Services;
 using Vmomi;
 
@@ -362,7 +360,7 @@ namespace VmomiSupport
                {
                   // A service fault ends the session, so every updates manager is disabled; it is
                   // not re-enabled here.
-                  case ServiceEventType.ServiceFaulted:
+                  case ServiceEventType.LoggedOut:
                      _transport.TerminateConnection();
                      if (_updatesManager != null)
                      {
@@ -377,7 +375,7 @@ namespace VmomiSupport
 
                   // A dropped connection keeps the transport alive for restoration, so managers
                   // are told about the drop before being disabled.
-                  case ServiceEventType.ConnectionFaulted:
+                  case ServiceEventType.ConnectionDropped:
                      if (_updatesManager != null)
                      {
                         _updatesManager.ConnectionDropped();

@@ -1,8 +1,5 @@
-using VInfraTypes = VirtualInfrastructure.Types;
 
 using VirtualInfrastructure;
-using VirtualInfrastructure.Probe;
-using VirtualInfrastructure.Probe.Simulators;
 
 using VmomiSupport.Inventory;
 

@@ -1,4 +1,3 @@
-using Vmomi=Vmomi;
 using VirtualInfrastructure;
 
 namespace VmomiSupport

@@ -4,7 +4,7 @@ using VirtualInfrastructure;
 using VirtualInfrastructure.Utils;
 using Vmomi;
 using Vmomi.View;
-using Vmomi.Core.PropertyCollector;
+using static Vmomi.Core.PropertyCollector;
 
 namespace VmomiSupport {        
    //-------------------------------------------------------------------------

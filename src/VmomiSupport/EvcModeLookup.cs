@@ -1,4 +1,3 @@
-using Vmomi=Vmomi;
 
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,7 @@
 using VirtualInfrastructure;
 using VirtualInfrastructure.Exceptions;
 using VirtualInfrastructure.Soap;
-using VirtualInfrastructure.Thunks;
 using VirtualInfrastructure.Utils;
-using VmomiSupport.Metadata;
 using VmomiSupport.Services;
 using System.Security.Cryptography.X509Certificates;
 using Vmomi;

@@ -8,6 +8,8 @@ using Vim = Vmomi.Core;
 using static Vmomi.Core.PropertyCollector;
 using Vmomi.Fault;
 using VimCore = Vmomi.Core;
+using VmomiSupport.Services;
+using Vmomi;
 
 namespace VmomiSupport
    {
@@ -928,7 +930,7 @@ namespace VmomiSupport
               EmptyInventoryException error = new EmptyInventoryException();
               ServiceEventArgsInternal args =
                  new VmomiSupport.Services.ServiceEventArgsImpl(
-                    ServiceEventType.ConnectionAttempted, error
+                    ServiceEventType.Internal, error
                     );
               _service.NotifyClient(args);
               OnInventoryEvent(
@@ -962,7 +964,7 @@ namespace VmomiSupport
            // special-case the non-existent participants here.  
            // note that this should have no effect on a
            // virtual center (or anything above vc 2.0)
-           if (update.Kind_ == ObjectUpdate.Kind.leave)
+           if (update.Kind_ == ObjectUpdate.Kind.Leave)
               {
               continue;
               }
@@ -987,18 +989,18 @@ namespace VmomiSupport
            // of update we get
            switch (update.Kind_)
               {
-              case ObjectUpdate.Kind.enter:
+              case ObjectUpdate.Kind.Enter:
                  node = AddInventoryNode(update);
                  addedNodes.Add(node);
                  changedNodes.Add(node);
                  break;
-              case ObjectUpdate.Kind.leave:
+              case ObjectUpdate.Kind.Leave:
                  RemoveInventoryNode(update);
                  // The node recorded before removal is passed on, because RemoveInventoryNode has
                  // already taken it out of the dictionary.
                  removedNodes.Add(node);
                  break;
-              case ObjectUpdate.Kind.modify:
+              case ObjectUpdate.Kind.Modify:
                  if (ModifyInventoryNode(update))
                     {
                     changedNodes.Add(node);
@@ -1277,17 +1279,17 @@ namespace VmomiSupport
      public void EffectInventoryChange(ManagedObject inventoryItem, ManagedObject itemOwner, Change.Op op)
        {
        ObjectUpdate sUpdate;
-       if (op == Change.Op.remove_)
+       if (op == Change.Op.remove)
           {
-          sUpdate = PropertyCollectorOps.EmulatedUpdate(inventoryItem, ObjectUpdate.Kind.leave);
+          sUpdate = PropertyCollectorOps.EmulatedUpdate(inventoryItem, ObjectUpdate.Kind.Leave);
           }
        else
           {
-          sUpdate = PropertyCollectorOps.EmulatedUpdate(inventoryItem, ObjectUpdate.Kind.enter);
+          sUpdate = PropertyCollectorOps.EmulatedUpdate(inventoryItem, ObjectUpdate.Kind.Enter);
           }
        PropertyCollectorOps.EmulateChangeForUpdate(MetaTypes.Vmomi.ManagedEntity.PropertyPath.Parent, Change.Op.assign, itemOwner, sUpdate);
 
-       if (op == Change.Op.remove_)
+       if (op == Change.Op.remove)
           {
           RemoveInventoryNode(sUpdate);
           }
@@ -1504,7 +1506,7 @@ namespace VmomiSupport
            // An enter with a matching parent and name ends the reservation that
            // ReserveUniqueNameForNewChild made. mLatestChildNameReservationKey is left as it is,
            // so discarding it later is harmless.
-           if (mNamesInProgress.Count > 0 && update.Kind_ == ObjectUpdate.Kind.enter)
+           if (mNamesInProgress.Count > 0 && update.Kind_ == ObjectUpdate.Kind.Enter)
               {
               mNamesInProgress.Remove(UniqueChildNameKey(node.Parent, node.Name));
               }
@@ -1527,7 +1529,7 @@ namespace VmomiSupport
            {
            return;
            }
-        if (change.Op_ == Change.Op.remove_ || change.Op_ == Change.Op.indirectRemove)
+        if (change.Op_ == Change.Op.remove || change.Op_ == Change.Op.indirectRemove)
            {
            return;
            }
@@ -1597,7 +1599,7 @@ namespace VmomiSupport
           }
         ServiceEventArgsInternal serviceError =
           new VmomiSupport.Services.ServiceEventArgsImpl(
-            ServiceEventType.InternalError, newError);
+            ServiceEventType.Internal, newError);
         _service.NotifyClient(serviceError);
         }
 

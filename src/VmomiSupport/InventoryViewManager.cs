@@ -5,14 +5,14 @@ using System.Timers;
 using System.Globalization;
 using Microsoft.Win32;
 using Vmomi;
-using Vmomi.Core.PropertyCollector;
+using static Vmomi.Core.PropertyCollector;
 using Vmomi.View;
 using Vmomi.Fault;
 using VirtualInfrastructure;
 using VmomiSupport.Inventory;
 using VMUtils = VirtualInfrastructure;
 using Log = VirtualInfrastructure.Utils.Log;
-using VIDebug = VirtualInfrastructure.Utils.VIDebug;
+using VIDebug = VirtualInfrastructure.Utils.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 
 namespace VmomiSupport
@@ -322,7 +322,7 @@ namespace VmomiSupport
 
             var openList = new List<ManagedEntity>();
             openList.Add(managedObjInView);
-            OpenContainers(openList, VMUtils.InvocationType.Synchronous);
+            OpenContainers(openList, VMUtils.InvocationType.Sync);
             VIDebug.Assert(callback != null);
             SetupFilter(callback);
          }
@@ -368,7 +368,7 @@ namespace VmomiSupport
              Inventory.IsSingleHost);
 
          Service.Inventory.InventoryChangeListeners += OnInventoryChange;
-         Log.Trace("creating inventory filter", Log.TraceType.Verbose);
+         Log.Trace("creating inventory filter", VirtualInfrastructure.Utils.Log.TraceType.Verbose);
          UpdatesManager ctr = this.Service.UpdatesManager;
          ctr.CreateFilter(OnInventoryFilterCreated, spec, false, callback);
       }
@@ -561,7 +561,7 @@ namespace VmomiSupport
             return;
          }
 
-         if(invocType == VMUtils.InvocationType.Synchronous)
+         if(invocType == VMUtils.InvocationType.Sync)
          {
             OpenFolders(openList);
          }
@@ -905,7 +905,7 @@ namespace VmomiSupport
 
          //Open all containers that will be charged
          ManagedEntity parent = Common.EffectiveParent(mEntity, parentPathToUse);
-         if(invocType == VMUtils.InvocationType.Synchronous)
+         if(invocType == VMUtils.InvocationType.Sync)
          {
             //Slighly hokey, in that
             //-retrieve a different set of properties than whats required for reparenting
@@ -935,7 +935,7 @@ namespace VmomiSupport
          {
             var openList = new List<ManagedEntity>(1);
             openList.Add(parent);
-            OpenContainers(openList, VMUtils.InvocationType.Asynchronous);
+            OpenContainers(openList, VMUtils.InvocationType.Async);
          }
       }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-using VMODL = VmomiSupport.Core.Adapters;
 using Vmomi;
 using VmomiPropertyCollector = Vmomi.Core.PropertyCollector;
 using VirtualInfrastructure;
@@ -53,13 +52,15 @@ namespace VmomiSupport
     {
       this._inventory = inventory;
       this.Notifier = notifier;
-      // Starts as an upper bound; each available node that fills a tracked slot and each entity
-      // already gone from the topology takes one off.
-      _numPendingNodes = entitiesToRetrieve.Count + availableNodes.Count;
-      NodesByEntity = new Dictionary<ManagedObject, InventoryTreeNode>(_numPendingNodes);
-      // Runs before any entity is added, so nothing is tracked yet and the count is not lowered
-      // here; available nodes are only matched by later calls.
-      MarkNodesAsAvailable(availableNodes);
+      // Only the entities still to retrieve are pending; each entity already gone from the
+      // topology takes one off.
+      _numPendingNodes = entitiesToRetrieve.Count;
+      NodesByEntity = new Dictionary<ManagedObject, InventoryTreeNode>(_numPendingNodes + availableNodes.Count);
+      // Available nodes are populated right away and are not pending.
+      foreach (InventoryTreeNodeInternal node in availableNodes)
+      {
+        NodesByEntity[node.ManagedObject] = node;
+      }
 
       foreach (ManagedObject entity in entitiesToRetrieve)
       {
@@ -74,7 +75,7 @@ namespace VmomiSupport
           NodesByEntity[entity] = null;
         }
       }
-      // With no entities to retrieve and no available nodes this is true at once.
+      // With no entities to retrieve this is true at once.
       _isComplete = _numPendingNodes <= 0;
     }
 

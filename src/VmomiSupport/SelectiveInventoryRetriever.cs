@@ -4,9 +4,7 @@ namespace VmomiSupport
     using System.Collections.Generic;
 
     using VirtualInfrastructure;
-    using Vmomi.ExtensionSupport;
     using Vmomi.View;
-    using VIExceptions = VirtualInfrastructure.InternalFaults.Exceptions;
 
     /// <summary>
     /// Loads only the inventory the user opens rather than everything at once; disposable, so the

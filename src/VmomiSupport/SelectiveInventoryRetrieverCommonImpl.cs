@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using Vmomi;
-using Vmomi.Core.PropertyCollector;
+using static Vmomi.Core.PropertyCollector;
 using Vmomi.View;
 
 using VirtualInfrastructure;

@@ -70,7 +70,7 @@ namespace VmomiSupport
 			if (spec == null)
 				throw new ArgumentNullException("spec");
 				
-			LoginSpecInternal loginSpec = spec as LoginSpecInternal;
+			LoginSpecInternal2 loginSpec = spec as LoginSpecInternal2;
 			if (loginSpec != null)
 			{
 				loginSpec.SetPasswordSecure(password);
@@ -103,7 +103,7 @@ namespace VmomiSupport
 		public static List<VimServerInfo> ToVimServerInfo(Vmomi.ServiceDirectory.ServiceEndpointArray endpoints)
 		{
 			Set<string> instanceIds = new Set<string>(endpoints.Count);
-			string protocol = TypeOps.ServerGivenEnumName(Vmomi.ServiceDirectory.ServiceProtocol.vim);
+			string protocol = TypeOps.ServerGivenEnumName(Vmomi.ServiceDirectory.ServiceProtocol.VMOMI);
 			List<VimServerInfo> solutions = new List<VimServerInfo>();
 			foreach (Vmomi.ServiceDirectory.ServiceEndpoint endpoint in endpoints)
 			{
@@ -325,7 +325,7 @@ namespace VmomiSupport
 			/// </summary>
 			private void Service_Event(ServiceEventArgs args)
 			{
-				if (args.EventType == ServiceEventType.Disconnected)
+				if (args.EventType == ServiceEventType.LoggedOut)
 				{
 					_service.EventListeners -= new NotifyHandler<ServiceEventArgs>(Service_Event);
 					_serviceMap.Remove(_id);

@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using Vmomi = EvteTo.Vim;
 using VBase = VirtualInfrastructure;
 using VpxClient.SSPI;
 using VirtualInfrastructure.Exceptions;
@@ -13,10 +12,7 @@ using VirtualInfrastructure.MetaData;
 using VmomiSupport.ManagedEntityServices;
 using VmomiSupport.Services;
 using VirtualInfrastructure.Utils;
-using VmomiSupport.Services.Filters;
 using VmomiSupport.Permissions;
-using VirtualInfrastructure.Security;
-using VmomiSupport.Dynamic;
 using VmomiSupport.Certificate;
 using VmomiSupport.MetaTypes;
 
@@ -1344,14 +1340,14 @@ namespace VmomiSupport
             inventory.InventoryEvent -= new InventoryEventHandler(Handler);
             switch (e.EventType)
             {
-               case InventoryEventType.Loaded:
-               case InventoryEventType.Error:
+               case InventoryEventType.NewInventoryData:
+               case InventoryEventType.InventoryRetrievalError:
                   if (_handler != null)
                   {
                      _handler(e.Error);
                   }
                   break;
-               case InventoryEventType.Canceled:
+               case InventoryEventType.InventoryDataCleared:
                   break;
                default:
                   inventory.Service.VIDebug.Assert(false, "Unexpected inventory event type");

@@ -4,7 +4,6 @@ namespace VmomiSupport
 
     using Vmomi;
     using Vmomi.Alarm;
-    using Vmomi.ExtensionSupport;
 
     /// <summary>
     /// Reports updated extensions as objects and removed ones by key only.

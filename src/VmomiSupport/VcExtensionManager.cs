@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using VirtualInfrastructure;
 
 using Vmomi;
-using VmomiSupport.MetaTypes.Vmomi;
 using VirtualInfrastructure.Utils;
 
 namespace VmomiSupport

@@ -1,5 +1,5 @@
 using System;
-using Vmomi.ServiceDirectory;
+using static Vmomi.ServiceDirectory;
 using VirtualInfrastructure;
 using VmomiSupport.Services;
 

@@ -22,7 +22,7 @@ namespace VmomiSupport
       private PropertyChangeListener<VirtualAppNode, NetworkArray> mNetworksChangeListeners;
       private VirtualAppNode2   mParentVAppNode;
       private VirtualApp        mParentVApp;
-      private Ext.ManagedByInfo mManagedBy;
+      private Vmomi.Ext.ManagedByInfo mManagedBy;
 
       public event PropertyChangeListener<VirtualAppNode, DatastoreArray> DatastoresChangeListeners
       {
@@ -301,7 +301,7 @@ namespace VmomiSupport
       /// Returns the managedBy info. This object is composed of a extensionKey and a type.
       /// If set, this means the vApp rep. a service managed by an entity.
       /// </summary>
-      public Ext.ManagedByInfo ManagedBy
+      public Vmomi.Ext.ManagedByInfo ManagedBy
       {
          get { return mManagedBy; }
          set { mManagedBy = value; }

@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 
 using VirtualInfrastructure.Utils;
-using Diagnostics = SDK.Diagnostics;
+using Diagnostics = VirtualInfrastructure.Utils.Diagnostics;
 
-using VInfraTypes = VirtualInfrastructure.Types;
 using VirtualInfrastructure;
-using VirtualInfrastructure.Probe;
-using VirtualInfrastructure.Probe.Simulators;
 
 using VmomiSupport.Inventory;
 

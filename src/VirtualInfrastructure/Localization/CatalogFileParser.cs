@@ -138,7 +138,7 @@ namespace VirtualInfrastructure.Localization
             s.AppendFormat("\n Check existing key in Line {0}, File {1}", 
                            existingCE.LineNum, existingCE.Source);
             
-            Utils.Log.Trace(s.ToString(), Utils.Log.TraceType.warning);
+            Utils.Log.Trace(s.ToString(), Utils.Log.TraceType.Warning);
          }
       }
 

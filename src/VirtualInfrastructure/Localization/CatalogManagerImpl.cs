@@ -6,8 +6,8 @@ using System.Threading;
 using Vmomi;
 using VmomiSupport;
 using VirtualInfrastructure.Utils;
-using Vmomi.Core.PropertyCollector;
-using Vmomi.LocalizationManager;
+using static Vmomi.Core.PropertyCollector;
+using static Vmomi.LocalizationManager;
 
 namespace VirtualInfrastructure.Localization
 {
@@ -442,7 +442,7 @@ namespace VirtualInfrastructure.Localization
                // We may be here because deleted the file above.
                if (!File.Exists(fileName))
                {
-                  WebQuery.DownloadFile(uri, fileName);
+                  WebQuery.DownloadFile(uri, fileName, null, null);
                }
             }
             catch (Exception e)

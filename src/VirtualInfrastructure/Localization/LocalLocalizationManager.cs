@@ -1,5 +1,5 @@
 using Vmomi;
-using Vmomi.LocalizationManager;
+using static Vmomi.LocalizationManager;
 using System.Reflection;
 using System.IO;
 using VirtualInfrastructure.Utils;
@@ -12,7 +12,7 @@ namespace VirtualInfrastructure.Localization
    /// </summary>
    internal class LocalLocalizationManager
    {
-      private const string LOCAL_CATALOG_FOLDER = "Catalogs\\Default";
+      private static readonly string LOCAL_CATALOG_FOLDER = Path.Combine("Catalogs", "Default");
 
       /// <summary>
       /// Retrevies the catalog mocking the accessor used by the actual

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using VirtualInfrastructure.Utils;
-using Vmomi = VmomiSupport;
 
 namespace VirtualInfrastructure.MetaData
 {

@@ -240,7 +240,7 @@ namespace VirtualInfrastructure.Nfc
 
          // write out any payload information
          s.Write(mBuf2, 0, mBuf2.Length);
-         s.Write(mData, 0, mDataLen > 0 ? mDataLen : mData.Length);
+         s.Write(mData, 0, mDataLen >= 0 ? mDataLen : mData.Length);
 
          s.Flush();
       }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using NfcDefs;
+using static VirtualInfrastructure.Nfc.NfcDefs;
 using VmomiSupport;
 
 namespace VirtualInfrastructure.Nfc {

@@ -5,7 +5,7 @@ using VirtualInfrastructure.Utils;
 using VmomiSupport;
 using VmomiSupport.Providers;
 using Vmomi;
-using Vmomi.Core.PropertyCollector;
+using static Vmomi.Core.PropertyCollector;
 using Vmomi.Fault;
 using System.Net;
 using System.Collections.Generic;
@@ -597,6 +597,45 @@ namespace VirtualInfrastructure.ObjectSetProvider
             TraverseAllDescendants(node, Types, filteredDescendents, cacheAction);
         }
 
+        /// <summary>
+        /// Walks the subtree below the node, the node itself excluded. Entities of the given types
+        /// go into the set and have the cache action applied; the others are hidden entities.
+        /// </summary>
+        private void TraverseAllDescendants(TopologyNode node, IEnumerable<Type> types, Set<T> filteredDescendents,
+            CacheAction cacheAction)
+        {
+            if (node == null || node.Children == null)
+            {
+                return;
+            }
+
+            foreach (TopologyNode child in node.Children)
+            {
+                var entity = child.Entity as T;
+                if (entity != null)
+                {
+                    if (IsEntityFromTypes(entity, types))
+                    {
+                        // Only real changes are reported: an add of a cached entity or a removal
+                        // of one never cached is not.
+                        bool cached = _containerEntitiesCache.Contains(entity);
+                        if (cacheAction == CacheAction.DoNotTouch ||
+                            (cacheAction == CacheAction.Add && !cached) ||
+                            (cacheAction == CacheAction.Remove && cached))
+                        {
+                            filteredDescendents.Add(entity);
+                        }
+                        UpdateContainerEntitiesCache(entity, cacheAction);
+                    }
+                    else
+                    {
+                        UpdateHiddenContainerEntities(entity, cacheAction);
+                    }
+                }
+                TraverseAllDescendants(child, types, filteredDescendents, cacheAction);
+            }
+        }
+
         #endregion
 
         private void UpdateHiddenContainerEntities(T entity, CacheAction cacheAction)
@@ -617,6 +656,21 @@ namespace VirtualInfrastructure.ObjectSetProvider {
    public static class Utils {
       public static bool CanCreateContainerViewFor(ManagedObject mo) {
          return mo is Folder || mo is Datacenter || mo is ComputeResource || mo is ResourcePool || mo is HostSystem;
+      }
+
+      /// <summary>
+      /// The elements of the array that are T, in order; a null array gives an empty list.
+      /// </summary>
+      public static List<T> ArrayToList<T>(ArrayObject array) {
+         List<T> list = new List<T>();
+         if (array != null) {
+            foreach (object element in array) {
+               if (element is T) {
+                  list.Add((T)element);
+               }
+            }
+         }
+         return list;
       }
    }
 }

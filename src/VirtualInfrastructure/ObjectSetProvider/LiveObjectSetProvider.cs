@@ -6,7 +6,7 @@ using VmomiSupport;
 using VmomiSupport.Inventory;
 using VirtualInfrastructure.ObjectSetProvider;
 using Vmomi.View;
-using Vmomi.Core.PropertyCollector;
+using static Vmomi.Core.PropertyCollector;
 using VirtualInfrastructure.Providers;
 
 namespace VirtualInfrastructure.ObjectSetProvider
@@ -275,14 +275,14 @@ namespace VirtualInfrastructure.ObjectSetProvider
          Service2 service2 = Container.Service as Service2;
          if(service2 != null)
          {
-            service2.ContainerViewRepository.GetContainerView(Container, Types, true, OnContainerViewCreated);
+            service2.ContainerViewRepository.GetContainerView((ManagedEntity)Container, (TypeArray)Types, true, OnContainerViewCreated);
          }
          else 
          {
             ViewManager viewManager = GetViewManager();
             if (viewManager != null)
             {
-               viewManager.CreateContainerView(Container, Types, true,
+               viewManager.CreateContainerView((ManagedEntity)Container, (TypeArray)Types, true,
                                             OnContainerViewCreated);
             }
          }
@@ -303,7 +303,7 @@ namespace VirtualInfrastructure.ObjectSetProvider
          {
             if(service2 != null)
             {
-               _containerView = service2.ContainerViewRepository.GetContainerView(Container, Types, true);
+               _containerView = service2.ContainerViewRepository.GetContainerView((ManagedEntity)Container, (TypeArray)Types, true);
                
             }
             else 
@@ -341,7 +341,7 @@ namespace VirtualInfrastructure.ObjectSetProvider
          ViewManager vm = GetViewManager();
          if (vm != null)
          {
-            cv = vm.CreateContainerView(Container, Types, true);
+            cv = vm.CreateContainerView((ManagedEntity)Container, (TypeArray)Types, true);
          }
          return cv;
       }

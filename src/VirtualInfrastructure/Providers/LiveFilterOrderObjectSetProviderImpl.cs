@@ -156,7 +156,7 @@ namespace VirtualInfrastructure.Providers {
 
         private VirtualInfrastructure.ObjectSetPoller<VmomiSupport.Providers.ObjectView<T>> CreateRCPoller()
         {
-            VirtualInfrastructure.ObjectSetProvider<VmomiSupport.Providers.ObjectView<T>> provider = VirtualInfrastructure.ObjectSetProvider.Factory.NewFullUpdatesObjectSetProvider<T>(Container, Types[0]);
+            VirtualInfrastructure.ObjectSetProvider<VmomiSupport.Providers.ObjectView<T>> provider = VirtualInfrastructure.ObjectSetProvider.Factory.NewFullUpdatesObjectSetProvider<T>((Vmomi.ManagedEntity)Container, Types[0]);
             VirtualInfrastructure.ObjectSetPoller<VmomiSupport.Providers.ObjectView<T>> rcpoller = new VirtualInfrastructure.ObjectSetPoller<VmomiSupport.Providers.ObjectView<T>>(false);
             rcpoller.Provider = provider;
             rcpoller.Interval = _automaticRetrieveInterval;
@@ -184,7 +184,7 @@ namespace VirtualInfrastructure.Providers {
 
         private VirtualInfrastructure.FullUpdatesObjectSetProvider<T> CreateAlternateProvider()
         {
-            VirtualInfrastructure.FullUpdatesObjectSetProvider<T> provider = VirtualInfrastructure.ObjectSetProvider.Factory.NewFullUpdatesObjectSetProvider<T>(Container, Types[0]);
+            VirtualInfrastructure.FullUpdatesObjectSetProvider<T> provider = VirtualInfrastructure.ObjectSetProvider.Factory.NewFullUpdatesObjectSetProvider<T>((Vmomi.ManagedEntity)Container, Types[0]);
             return provider;
         }
 

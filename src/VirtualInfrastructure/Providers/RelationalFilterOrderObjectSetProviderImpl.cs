@@ -7,7 +7,7 @@ using static Vmomi.Core.PropertyCollector;
 using Vmomi;
 using VmomiSupport.Providers;
 using VirtualInfrastructure;
-using VirtualInfrastructure.Utils.Diagnostics;
+using static VirtualInfrastructure.Utils.Diagnostics;
 using VmomiSupport;
 using VirtualInfrastructure.Soap;
 using Comp = EvteTo.VimServices.Search.ComparisonOperator;
@@ -112,7 +112,7 @@ namespace VirtualInfrastructure.Providers
 
          // Custom values are compared on their string content and ignore case. Only Eq, Ne and
          // Contains are accepted for them, and any other operator throws.
-         if ((PropertyPath)filterCriterion.Property.Super == MetaTypes.Vmomi.ManagedEntity.PropertyPath.CustomValue)
+         if ((PropertyPath)filterCriterion.Property.Super == VmomiSupport.MetaTypes.Vmomi.ManagedEntity.PropertyPath.CustomValue)
          {
             if (filterCriterion.ComparisonOperator != Comp.Eq &&
                filterCriterion.ComparisonOperator != Comp.Contains &&

@@ -513,6 +513,7 @@ namespace VirtualInfrastructure.Soap
          {
             _mi.Error = ex;
             OnRequestCompleted(ex);
+            return;
          }
          finally
          {

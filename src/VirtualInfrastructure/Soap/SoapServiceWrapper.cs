@@ -17,7 +17,7 @@ using VirtualInfrastructure.Soap.Conversion;
 using VirtualInfrastructure.Utils;
 using VmomiSupport;
 using VmomiSupport.Services;
-using VirtualInfrastructure.Events.ServerRequest;
+using static VirtualInfrastructure.Events.ServerRequest;
 using UtilsLog = VirtualInfrastructure.Utils.Log;
 
 #endregion Namespaces
@@ -694,7 +694,7 @@ namespace VirtualInfrastructure.Soap {
             logTags = new List<string>();
             SetSoapHeaders(mi);
             AppendMethodInvocationShortInfo(mi, logTags);
-            OnMethodInvoked(mi, Activity.started);
+            OnMethodInvoked(mi, Activity.Begin);
 
             SoapTimer timer = new SoapTimer(this, mi, this._sw, logTags);
             mi.SoapInfo.Timer = timer;
@@ -767,7 +767,7 @@ namespace VirtualInfrastructure.Soap {
                     OnAsyncInvokeCompleted(mi);
                 }
             } finally {
-                OnMethodInvoked(mi, Activity.ended);
+                OnMethodInvoked(mi, Activity.End);
             }
         }
 
@@ -864,7 +864,7 @@ namespace VirtualInfrastructure.Soap {
                     }
                 }
                 if (notifyEvent) {
-                    ServiceEventArgsInternal e = new ServiceEventArgsImpl(ServiceEventType.logout, mi.Error);
+                    ServiceEventArgsInternal e = new ServiceEventArgsImpl(ServiceEventType.LoggedOut, mi.Error);
                     _viService.NotifyClient(e);
                 }
                 mi.Error = new SilentException(_viService.ClientSpec.InformalServerName + ": " + mi.Error, mi.Error);
@@ -894,7 +894,7 @@ namespace VirtualInfrastructure.Soap {
                     }
                     if (notify) {
                         Log.Trace("Connection error threshold reached.");
-                        _viService.NotifyClient(new ServiceEventArgsImpl(ServiceEventType.connectionBroken, ce));
+                        _viService.NotifyClient(new ServiceEventArgsImpl(ServiceEventType.ConnectionBroken, ce));
                     }
                 }
             } else if (mi.Error == null || mi.Error is FaultObject) {
@@ -1151,10 +1151,10 @@ namespace VirtualInfrastructure.Soap {
 
             if (oldState == ConnectState.Connected && newState == ConnectState.Unconnected) {
                 Log.Trace(string.Format("Lost physical connection to server: {0}", _viService.ConnectionInfo.Url));
-                _viService.NotifyClient(new ServiceEventArgsImpl(ServiceEventType.connectionLost));
+                _viService.NotifyClient(new ServiceEventArgsImpl(ServiceEventType.ConnectionDropped));
             } else if (oldState == ConnectState.Unconnected && newState == ConnectState.Connected) {
                 Log.Trace(string.Format("Restored physical connection to server: {0}", _viService.ConnectionInfo.Url));
-                _viService.NotifyClient(new ServiceEventArgsImpl(ServiceEventType.connectionRestored));
+                _viService.NotifyClient(new ServiceEventArgsImpl(ServiceEventType.ConnectionRestored));
             }
         }
 
@@ -1244,7 +1244,7 @@ namespace VirtualInfrastructure.Soap {
                 LogMessage lm = new LogMessage((tw) => {
                     // The request is printed here only if DumpMethodCall did not already log it,
                     // so each request appears at most once.
-                    if (soapInfo.RequestLogState == MethodInvocationSoapImpl.Info.DumpLogState.NotLoggedYet) {
+                    if (soapInfo.RequestLogState == MethodInvocationSoapImpl.Info.DumpLogState.None) {
                         // Write the request if not already dumped in verbose mode
                         soapInfo.RequestLogState = MethodInvocationSoapImpl.Info.DumpLogState.Logged;
                         tw.WriteLine("RMI Request {0} - {1}", mi.MethodName, mi.InvocationNumber);
@@ -1479,7 +1479,7 @@ namespace VirtualInfrastructure.Soap {
             } catch (Exception ex) {
                 string text = "An unhandled exception reached soap transport from an asynchronous callback.";
                 Log.Trace(text, ex, "SoapTransport");
-                ServiceEventArgsInternal sea = new ServiceEventArgsImpl(ServiceEventType.error, ex);
+                ServiceEventArgsInternal sea = new ServiceEventArgsImpl(ServiceEventType.Unhandled, ex);
                 _viService.NotifyClient(sea);
             }
         }

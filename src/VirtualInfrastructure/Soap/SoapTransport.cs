@@ -10,7 +10,7 @@ using VmomiSupport.Services;
 namespace VirtualInfrastructure.Soap
 {
     // SOAP over http/s for accessing esx/vc
-    internal class SoapTransport : TransportInternal
+    internal class SoapTransport : TransportInternal, TypeDomainConverter
     {
         string _serviceName;
         SoapServiceWrapper _soapService;
@@ -67,7 +67,7 @@ namespace VirtualInfrastructure.Soap
             get { return _soapService.SessionCookie; }
         }
 
-        public ManagedObjectLookup ManagedObjectMap
+        public ManagedObjectMap ManagedObjectMap
         {
             get { return _moMap; }
         }
@@ -238,6 +238,12 @@ namespace VirtualInfrastructure.Soap
             Log.Trace(xml, "FromXml", VirtualInfrastructure.Utils.Log.TraceType.TransportData);
             return VmodlToXmlSerializer.Deserialize(_vmomiService, xml, rootType, out errorsOccurred);
         }
+
+        public ManagedObject ConstructMO(string guid)
+        {
+            return ManagedObject.Construct(this, this, guid);
+        }
+
         internal SoapServiceWrapper SSW
         {
             get

@@ -7,9 +7,9 @@ using VirtualInfrastructure.Utils;
 namespace VirtualInfrastructure.Utils {
    using Vmomi;
    using Vmomi.Core;
-   using Vmomi.Core.PropertyCollector;
+   using static Vmomi.Core.PropertyCollector;
 
-   public class PropertyCollectorOps {
+   public static class PropertyCollectorOps {
       #region ObjectUpdate Manipulation
       /// <summary>
       /// Builds an ObjectUpdate locally instead of receiving it from the server, so query results
@@ -81,9 +81,8 @@ namespace VirtualInfrastructure.Utils {
                // Update nested property.
                PropertyPath nestedPath = path.NestedProperty;
                ApplyChangeToDataObject(nestedPath, cval, (DataObject)element);
+               return;
             }
-            // The assert runs even after a DataObject element has been updated, since there is no
-            // return before it.
             Diagnostics.Unknown.Assert(false, "Unexpected case.");
          }
       }
@@ -210,6 +209,10 @@ namespace VirtualInfrastructure.Utils {
       /// Providers that are unrelated, or a base type that comes after a subclass, make the method
       /// return null. It also returns null on empty input or a null first path.
       /// </summary>
+      public static PropertySpec ToPropertySpec(this IEnumerable<PropertyPath> props) {
+         return ToPropertySpec(new List<PropertyPath>(props).ToArray());
+      }
+
       public static PropertySpec ToPropertySpec(params PropertyPath[] props) {
          if (props == null || props.Length == 0) {
             return null;
@@ -237,6 +240,10 @@ namespace VirtualInfrastructure.Utils {
       /// Builds one spec per path, with no merging, so two paths from the same provider give two
       /// specs of the same Type.
       /// </summary>
+      public static PropertySpecArray ToPropSpecs(this IEnumerable<PropertyPath> props) {
+         return ToPropSpecs(new List<PropertyPath>(props).ToArray());
+      }
+
       public static PropertySpecArray ToPropSpecs(params PropertyPath[] props) {
          PropertySpecArray propSpecArray = new PropertySpecArray();
          foreach(var prop in props) {
@@ -272,7 +279,7 @@ namespace VirtualInfrastructure.Utils {
       /// <summary>
       /// Each path becomes a TraversalSpec in the select set, not a property to fetch.
       /// </summary>
-      public static ObjectSpec ToObjectSpec(ManagedObject mo, params PropertyPath[] props) {
+      public static ObjectSpec ToObjectSpec(this ManagedObject mo, params PropertyPath[] props) {
          ObjectSpec spec = ObjectSpec.NewInstance();
          spec.Obj = mo;
          foreach(PropertyPath prop in props) {
@@ -289,7 +296,7 @@ namespace VirtualInfrastructure.Utils {
       public static ObjectUpdateArray ToObjectUpdates (ObjectContentArray contents) {
          ObjectUpdateArray updates = new ObjectUpdateArray(contents.Count);
          foreach(ObjectContent oc in contents) {
-            ObjectUpdate u = EmulatedUpdate(oc.Obj, ObjectUpdate.Kind.enter);
+            ObjectUpdate u = EmulatedUpdate(oc.Obj, ObjectUpdate.Kind.Enter);
             ReflectorFields.PCObjUpdateMissingSet.SetValue(u, oc.MissingSet);
             foreach(DynamicProperty dp in oc.PropSet) {
                EmulateChangeForUpdate(dp.Name, Change.Op.assign, dp.Val, u);

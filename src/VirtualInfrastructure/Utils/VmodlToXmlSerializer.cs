@@ -116,9 +116,8 @@ namespace VirtualInfrastructure.Utils
             stream.Read(bytes, 0, bytes.Length);
          }
 
-         // Skips the first two bytes of the encoded output, on the assumption that it starts with
-         // a byte order mark; the decode assumes UTF-8.
-         string xmlString = Encoding.UTF8.GetString(bytes, 2, bytes.Length-2);
+         // Skips the 3-byte UTF-8 byte order mark that the writer settings put at the start.
+         string xmlString = Encoding.UTF8.GetString(bytes, 3, bytes.Length-3);
 
          //skip the standard xml preable and any spacess until the first xml tag for convenience..
          int firstAngle = xmlString.IndexOf("<");

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-using Vmomi.Core.PropertyCollector;
+using static Vmomi.Core.PropertyCollector;
 using Vmomi;
 using VirtualInfrastructure;
 using VirtualInfrastructure.Utils;
@@ -168,7 +168,7 @@ namespace VmomiSupport.Inventory
                            MetaTypes.Vmomi.VirtualMachine.PropertyPath.Runtime,
                            MetaTypes.Vmomi.VirtualMachine.PropertyPath.Summary.Config.Template,
                            MetaTypes.Vmomi.VirtualMachine.PropertyPath.Capability.MultipleSnapshotsSupported,
-                           MetaTypes.Vmomi.VirtualMachine.PropertyPath.Summary.Config.FtInfo,
+                           MetaTypes.Vmomi.VirtualMachine.PropertyPath.Config.FtInfo,
                            MetaTypes.Vmomi.VirtualMachine.PropertyPath.ParentVApp,
                            MetaTypes.Vmomi.VirtualMachine.PropertyPath.Capability.RecordReplaySupported,
                            MetaTypes.Vmomi.VirtualMachine.PropertyPath.Config.ManagedBy);
@@ -537,7 +537,7 @@ namespace VmomiSupport.Inventory
             ((DatastoreNodeImpl)node).Capacity    = (long)propVal;
          }
          else if (node is DatastoreNode && propName == MetaTypes.Vmomi.Datastore.PropertyPath.Summary_.FreeSpace) {
-            ((DatastoreNodeImpl)node).Capacity    = (long)propVal;
+            ((DatastoreNodeImpl)node).FreeSpace   = (long)propVal;
          }
          else if (node is DatastoreNode && propName == MetaTypes.Vmomi.Datastore.PropertyPath.Summary_.Uncommitted) {
             if (propVal != null) {
@@ -1050,7 +1050,7 @@ namespace VmomiSupport.Inventory
       
       internal static void NotifyInternalError(ServiceInternal service, Exception e) {
          ServiceEventArgsInternal args = 
-            new Services.ServiceEventArgsImpl(ServiceEventType.ExceptionInInternals, e);
+            new Services.ServiceEventArgsImpl(ServiceEventType.Internal, e);
          service.NotifyClient(args);
       }
       

@@ -1,10 +1,8 @@
-using Vmomi.CustomExts;
 using VirtualInfrastructure;
 using VirtualInfrastructure.Utils;
 using Vmomi;
 using Log = VirtualInfrastructure.Utils.Logger;
 using Vmomi.Fault;
-using VmomiSupport.MetaTypes.Vmomi;
 
 namespace VmomiSupport.Inventory {
    internal class HostLookupImpl : HostLookup {

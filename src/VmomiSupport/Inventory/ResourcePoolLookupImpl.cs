@@ -1,7 +1,5 @@
-using Vmomi.CustomExts;
 using Vmomi;
 using Vmomi.Fault;
-using VmomiSupport.MetaTypes.Vmomi;
 
 namespace VmomiSupport.Inventory {
    internal class ResourcePoolLookupImpl : ResourcePoolLookup {

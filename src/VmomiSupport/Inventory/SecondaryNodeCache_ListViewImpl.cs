@@ -7,7 +7,7 @@ using PropCollector = Vmomi.Core.PropertyCollector;
 using VirtualInfrastructure.Utils;
 using Log = VirtualInfrastructure.Utils.Logger;
 using Diag = VirtualInfrastructure.Utils.Diagnostics;
-using VirtualInfrastructure.Utils.Log;
+using static VirtualInfrastructure.Utils.Log;
 
 namespace VmomiSupport.Inventory {
    // sub-class to expose this distinction only to InventoryData
@@ -185,14 +185,14 @@ namespace VmomiSupport.Inventory {
 
          ManagedObject[] entities = new ManagedObject[1];
          entities[0] = entity;
-         IList<InventoryTreeNodeInternal> nodes = GetNodes(entities, InvocationType.Blocking);
+         IList<InventoryTreeNodeInternal> nodes = GetNodes(entities, InvocationType.Sync);
 
          if (nodes.Count <= 0) return null;
          return nodes[0];
       }
 
       /// <summary>
-      /// Cached nodes are returned first. With Blocking, misses are fetched synchronously and
+      /// Cached nodes are returned first. With Sync, misses are fetched synchronously and
       /// weakly cached; otherwise they are only added to the view and arrive later through
       /// OnUpdates.
       /// </summary>
@@ -226,7 +226,7 @@ namespace VmomiSupport.Inventory {
          if (_listView == null) {
             CreateListViewAndFilter(null);
          }
-         if (invocationType == InvocationType.Blocking) {
+         if (invocationType == InvocationType.Sync) {
             IList<InventoryTreeNodeInternal> newNodes = Common.FetchObjectsFromServer(entitiesNotFoundInCache, _service);
             foreach (InventoryTreeNodeInternal node in newNodes) {
                TryAddToWeakCache(new WeakReference(node));

@@ -6,12 +6,12 @@ using ManagedEntity = Vmomi.ManagedEntity;
 using VmomiSupport;
 using VirtualInfrastructure;
 using VirtualInfrastructure.Utils;
-using Vmomi.Core.PropertyCollector;
+using static Vmomi.Core.PropertyCollector;
 using VmomiSupport.Services;
 
 namespace VmomiSupport.Inventory
 {
-   internal class TopologyImpl : TopologyInternal
+   internal class TopologyImpl : TopologyInternal, Topology2
    {
       //
       // Maximum time (in seconds) a single wait for updates may take on the
@@ -1143,7 +1143,7 @@ namespace VmomiSupport.Inventory
       {
          if (dvsNode != null && uplinkPortgroup != null)
          {
-            if (operation == Vmomi.Core.PropertyCollector.Change.Op.Add)
+            if (operation == Vmomi.Core.PropertyCollector.Change.Op.add)
             {
                if (dvsNode.UplinkPortgroups == null)
                {
@@ -1155,8 +1155,8 @@ namespace VmomiSupport.Inventory
                // caller received from UplinkPortgroupsOf.
                dvsNode.UplinkPortgroups.Append(uplinkPortgroup);
             }
-            else if (operation == Vmomi.Core.PropertyCollector.Change.Op.Remove ||
-                     operation == Vmomi.Core.PropertyCollector.Change.Op.IndirectRemove)
+            else if (operation == Vmomi.Core.PropertyCollector.Change.Op.remove ||
+                     operation == Vmomi.Core.PropertyCollector.Change.Op.indirectRemove)
             {
                // A removal is only applied when an array exists. If none was ever stored, the call
                // reaches a null array.
@@ -1468,7 +1468,7 @@ namespace VmomiSupport.Inventory
          int seconds;
          // A missing or non-numeric "topologyDelay" option parses to 0, which means no delay. The
          // value is in seconds, so for example 5 becomes 5000 ms.
-         int.TryParse(_service.UserOptions.GetValue("topologyDelay"), out seconds);
+         int.TryParse(_service.UserOptions.GetFirstValue("topologyDelay"), out seconds);
          // A negative option value gives a negative delay, which is treated the same as no delay.
          _filterCreationDelay = seconds * 1000;
       }

@@ -8,8 +8,7 @@ using Vmomi;
 using VirtualInfrastructure;
 using VirtualInfrastructure.Utils;
 using VmomiSupport.Services;
-using Vmomi.Core.PropertyCollector;
-using Vmomi.Core.View;
+using static Vmomi.Core.PropertyCollector;
 
 
 namespace VmomiSupport.Inventory {
@@ -502,7 +501,7 @@ namespace VmomiSupport.Inventory {
          TraversalSpec tSpec = TraversalSpec.NewInstance();
          retriever.SelectSet.Append(tSpec);
          tSpec.Type = typeof(Folder);
-         tSpec.Path = Folder.PropertyPath.ChildEntity;
+         tSpec.Path = MetaTypes.Vmomi.Folder.PropertyPath.ChildEntity;
          // The SelectionSpec below carries this name, which lets nested folders, and the
          // datacenter folders reached through tSpec2, recurse back into this same traversal.
          tSpec.Name = "folder-node";
@@ -512,25 +511,25 @@ namespace VmomiSupport.Inventory {
 
          TraversalSpec tSpec2 = TraversalSpec.NewInstance();
          tSpec2.Type = typeof(Datacenter);
-         tSpec2.Path = Datacenter.PropertyPath.VmFolder;
+         tSpec2.Path = MetaTypes.Vmomi.Datacenter.PropertyPath.VmFolder;
          tSpec2.SelectSet.Append(sSpec);
          tSpec.SelectSet.Append(tSpec2);
 
          tSpec2 = TraversalSpec.NewInstance();
          tSpec2.Type = typeof(Datacenter);
-         tSpec2.Path = Datacenter.PropertyPath.HostFolder;
+         tSpec2.Path = MetaTypes.Vmomi.Datacenter.PropertyPath.HostFolder;
          tSpec2.SelectSet.Append(sSpec);
          tSpec.SelectSet.Append(tSpec2);
 
          tSpec2 = TraversalSpec.NewInstance();
          tSpec2.Type = typeof(Datacenter);
-         tSpec2.Path = Datacenter.PropertyPath.DatastoreFolder;
+         tSpec2.Path = MetaTypes.Vmomi.Datacenter.PropertyPath.DatastoreFolder;
          tSpec2.SelectSet.Append(sSpec);
          tSpec.SelectSet.Append(tSpec2);
 
          tSpec2 = TraversalSpec.NewInstance();
          tSpec2.Type = typeof(Datacenter);
-         tSpec2.Path = Datacenter.PropertyPath.NetworkFolder;
+         tSpec2.Path = MetaTypes.Vmomi.Datacenter.PropertyPath.NetworkFolder;
          tSpec2.SelectSet.Append(sSpec);
          tSpec.SelectSet.Append(tSpec2);
 
@@ -538,17 +537,17 @@ namespace VmomiSupport.Inventory {
          // resource pool specs below are attached to it, not to the datacenter traversals.
          tSpec2 = TraversalSpec.NewInstance();
          tSpec2.Type = typeof(ComputeResource);
-         tSpec2.Path = ComputeResource.PropertyPath.Host;
+         tSpec2.Path = MetaTypes.Vmomi.ComputeResource.PropertyPath.Host;
          tSpec.SelectSet.Append(tSpec2);
 
          tSpec2 = TraversalSpec.NewInstance();
          tSpec2.Type = typeof(ComputeResource);
-         tSpec2.Path = ComputeResource.PropertyPath.ResourcePool;
+         tSpec2.Path = MetaTypes.Vmomi.ComputeResource.PropertyPath.ResourcePool;
          tSpec.SelectSet.Append(tSpec2);
 
          TraversalSpec tSpec3 = TraversalSpec.NewInstance();
          tSpec3.Type = typeof(ResourcePool);
-         tSpec3.Path = ResourcePool.PropertyPath.ResourcePool_;
+         tSpec3.Path = MetaTypes.Vmomi.ResourcePool.PropertyPath.ResourcePool_;
          tSpec3.Name = "resourcepool-node";
          SelectionSpec sSpec3 = SelectionSpec.NewInstance();
          sSpec3.Name = tSpec3.Name;
@@ -559,7 +558,7 @@ namespace VmomiSupport.Inventory {
 
          TraversalSpec tSpec4 = TraversalSpec.NewInstance();
          tSpec4.Type = typeof(ResourcePool);
-         tSpec4.Path = ResourcePool.PropertyPath.Vm;
+         tSpec4.Path = MetaTypes.Vmomi.ResourcePool.PropertyPath.Vm;
          // The VM traversal is attached both to the root pool and to the recursive pool traversal,
          // so VMs in the root pool and in nested pools are collected.
          tSpec2.SelectSet.Append(tSpec4);
@@ -609,7 +608,7 @@ namespace VmomiSupport.Inventory {
          FilterSpec spec = new FilterSpec();
          spec.ObjectSet = HostSystemsRetriever(unrecognizedEntities.ToArray());
          spec.PropSet = VirtualInfrastructure.Utils.PropertyCollectorOps.ToPropSpecs(
-               Vmomi.HostSystem.PropertyPath.Name);
+               MetaTypes.Vmomi.HostSystem.PropertyPath.Name);
          FilterSpecArray filters = new FilterSpecArray();
          filters.Append(spec);
          Vmomi.Core.PropertyCollector collector = inventory.Service.ServiceInstanceContent.PropertyCollector;
@@ -684,7 +683,7 @@ namespace VmomiSupport.Inventory {
          get {
             TraversalSpec tspec = TraversalSpec.NewInstance();
             tspec.Type = typeof(Folder);
-            tspec.Path = Folder.PropertyPath.ChildEntity;
+            tspec.Path = MetaTypes.Vmomi.Folder.PropertyPath.ChildEntity;
             // The static counter gives every call a distinct traversal name. The SelectionSpec
             // below refers back to that name to recurse into subfolders, so two FolderTraversal
             // instances in one filter must not share it. For example, two calls give names ending
@@ -705,7 +704,7 @@ namespace VmomiSupport.Inventory {
          get {
             TraversalSpec ret = TraversalSpec.NewInstance();
             ret.Type = typeof(Datacenter);
-            ret.Path = Datacenter.PropertyPath.HostFolder;
+            ret.Path = MetaTypes.Vmomi.Datacenter.PropertyPath.HostFolder;
             TraversalSpec folderTraversal = FolderTraversal;
             ret.SelectSet.Append(folderTraversal);
             // Inside a datacenter's host folder, each subfolder level also descends into compute
@@ -723,7 +722,7 @@ namespace VmomiSupport.Inventory {
          get {
             TraversalSpec ret = TraversalSpec.NewInstance();
             ret.Type = typeof(ComputeResource);
-            ret.Path = ComputeResource.PropertyPath.Host;
+            ret.Path = MetaTypes.Vmomi.ComputeResource.PropertyPath.Host;
             return ret;
          }
       }
@@ -805,7 +804,7 @@ namespace VmomiSupport.Inventory {
          /// reports.
          /// </summary>
          private void OnTopologyEvent(Topology topology, TopologyEventArgs args) {
-            if (TopologyEventType.TopologyConstructed != args.EventType) {
+            if (TopologyEventType.Constructed != args.EventType) {
                return;
             }
 

@@ -1,10 +1,6 @@
 using VirtualInfrastructure;
 using VirtualInfrastructure.Utils;
 using Vmomi;
-using VmomiSupport.MetaTypes;
-using VmomiSupport.MetaTypes.Vmomi;
-using VmomiSupport.MetaTypes.VmomiSupport;
-using VmomiSupport.MetaTypes.Vmomi.VirtualMachineVi;
 using Vmomi.Fault;
 using Log = VirtualInfrastructure.Utils.Logger;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using VirtualInfrastructure;
 using VirtualInfrastructure.Utils;
 using VmomiSupport.Inventory;
-using Vmomi.Core.PropertyCollector;
+using static Vmomi.Core.PropertyCollector;
 using System.Runtime.CompilerServices;
 
 namespace VmomiSupport.ManagedEntityServices
@@ -175,7 +175,7 @@ namespace VmomiSupport.ManagedEntityServices
       private void OnEntityUpdates(FilterUpdateArray filterUpdates)
       {
          List<Vmomi.ManagedEntity> changedEntities = null;
-         List<Vmomi.ManagedEntity> removedEntities = null;
+         List<Vmomi.ManagedEntity> addedEntities = null;
 
          foreach (FilterUpdate filterUpdate in filterUpdates)
          {
@@ -201,11 +201,11 @@ namespace VmomiSupport.ManagedEntityServices
                   {
                      if (objUpdate.Kind_ == ObjectUpdate.Kind.Enter)
                      {
-                        if (removedEntities == null)
+                        if (addedEntities == null)
                         {
-                           removedEntities = new List<Vmomi.ManagedEntity>();
+                           addedEntities = new List<Vmomi.ManagedEntity>();
                         }
-                        removedEntities.Add(entity);
+                        addedEntities.Add(entity);
                      }
                      else
                      {
@@ -220,11 +220,11 @@ namespace VmomiSupport.ManagedEntityServices
             }
          }
 
-         if((changedEntities != null || removedEntities != null) && _changeListeners != null)
+         if((changedEntities != null || addedEntities != null) && _changeListeners != null)
          {
-            var removed = removedEntities != null ? removedEntities.ToArray() : new Vmomi.ManagedEntity[0];
+            var added = addedEntities != null ? addedEntities.ToArray() : new Vmomi.ManagedEntity[0];
             var changed = changedEntities != null ? changedEntities.ToArray() : new Vmomi.ManagedEntity[0];
-            _changeListeners(this, removed, changed);
+            _changeListeners(this, added, changed);
          }
       }
 

@@ -1,6 +1,5 @@
 namespace VmomiSupport.ManagedEntityServices
 {
-    using Vmomi.Tagging;
 
     /// <summary>
     /// Exposes internal state of the tags manager.

@@ -1,6 +1,5 @@
 namespace VmomiSupport.ManagedEntityServices
 {
-    using VirtualInfrastructure.FT;
 
     /// <summary>
     /// Exposes internal operations of the VMFTConfigDataManager.

@@ -846,7 +846,7 @@ namespace VmomiSupport.Permissions
                {
                   // Leave updates are skipped here. Cache entries for removed entities are dropped
                   // through the topology change instead.
-                  if (entityUpdate.Kind_ == Core.PropertyCollector.ObjectUpdate.Kind.leave)
+                  if (entityUpdate.Kind_ == Core.PropertyCollector.ObjectUpdate.Kind.Leave)
                   {
                      continue;
                   }
@@ -1010,7 +1010,7 @@ namespace VmomiSupport.Permissions
                   {
                      // An entity cached with a null array gets a new one-element array. An
                      // existing array is changed in place, and a duplicate add is ignored.
-                     mEffectiveRolesByEntity[entity] = new IntArray(role);
+                     mEffectiveRolesByEntity[entity] = new IntArray(new int[] { role });
                   }
                   else if (!roles.Contains(role))
                   {
@@ -1019,7 +1019,7 @@ namespace VmomiSupport.Permissions
                }
                else
                {
-                  mEffectiveRolesByEntity[entity] = new IntArray(role);
+                  mEffectiveRolesByEntity[entity] = new IntArray(new int[] { role });
                }
             }
             else

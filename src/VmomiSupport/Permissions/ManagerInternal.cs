@@ -1,6 +1,5 @@
 namespace VmomiSupport.Permissions
 {
-    using Vmomi.Authorization;
     using Vmomi.Event;
 
     /// <summary>

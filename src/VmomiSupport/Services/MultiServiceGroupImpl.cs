@@ -1,12 +1,13 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Vmomi.ServiceDirectory;
+using static Vmomi.ServiceDirectory;
 using VirtualInfrastructure;
 using VirtualInfrastructure.Utils;
 using VpxClient.SSPI;
 using EvteTo.VimServices;
 using EvteTo.VimServices.Search;
+using LoginSpec = EvteTo.VimServices.LoginSpec;
 using VmomiSupport;
 using VmomiSupport.Services;
 
@@ -150,7 +151,7 @@ namespace VmomiSupport.Services {
                   searchService2.StartupService = _startupService;
                } else {
                   Log.Trace("SearchService2 interface was null on SearchService during setting StartupService",
-                            Log.TraceType.WARNING);
+                            Log.TraceType.Warning);
                }
             }
          }
@@ -428,8 +429,8 @@ namespace VmomiSupport.Services {
 
          private void OnServiceEvents(ServiceEventArgs args) {
             switch (args.EventType) {
-               case ServiceEventType.STARTUP_SERVICE_LOGIN_FAILURE:
-               case ServiceEventType.LOGOUT:
+               case ServiceEventType.LoginFailed:
+               case ServiceEventType.LoggedOut:
                   // Redirect _searchService to a different service if current service disconnects and one exists.
                   if (_searchService != null && !_service.Connected) {
                      VcServiceInternal service = GetAnyConnectedService();

@@ -8,7 +8,7 @@ namespace VmomiSupport.Services
 	/// <summary>
 	/// Provides services for one or more VC servers.
 	/// </summary>
-	internal interface MultiServiceGroupInternal : MultiServiceGroup, IDisposable
+	internal interface MultiServiceGroupInternal : MultiServiceGroup2, IDisposable
 	{
 		ClientSpec ClientSpec {get; set;}
 		/// <summary>

@@ -1,17 +1,11 @@
 using System;
 using VmomiSupport.Inventory;
 using VirtualInfrastructure;
-using VirtualInfrastructure.Config;
 using VirtualInfrastructure.Events;
 using VirtualInfrastructure.Exceptions;
 using VirtualInfrastructure.Utils;
 using Vmomi;
-using Vmomi.Core.PropertyCollector;
-using Vmomi.Core.PropertyCollector.QueryChanges;
-using VmomiSupport.Support;
-using VMODL = VmomiSupport.Core.Adapters;
 using VmomiSupport.MetaTypes;
-using VirtualInfrastructure.Serialization;
 
 namespace VmomiSupport.Services
 {

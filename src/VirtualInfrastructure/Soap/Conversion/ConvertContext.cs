@@ -1,5 +1,4 @@
 using System;
-using VirtualInfrastructure.Soap.VmodlConstants;
 using VirtualInfrastructure.Utils;
 using VirtualInfrastructure.VmodlSupport.Version;
 

@@ -1,0 +1,7 @@
+namespace VmomiSupport.Certificate
+{
+   public interface SSLSettings
+   {
+      bool IgnoreCertificates { get; set; }
+   }
+}
