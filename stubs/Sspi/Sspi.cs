@@ -59,18 +59,12 @@ namespace VpxClient.SSPI
          {
             throw new SSPIException("No user to make a security token for");
          }
-         if (credential.Package == VpxClient.SSPI.Credential.Package.Negotiate && string.IsNullOrEmpty(serverPrincipal))
+         if (credential.Package == Credential.Package.Negotiate && string.IsNullOrEmpty(serverPrincipal))
          {
             throw new SSPIException("Negotiate needs the server's principal name");
          }
-         Credential = credential;
-         ServerPrincipal = serverPrincipal;
          Token = Encoding.UTF8.GetBytes(TOKEN_PREFIX + credential.UserName);
       }
-
-      public ClientCredential Credential { get; private set; }
-
-      public string ServerPrincipal { get; private set; }
 
       public byte[] Token { get; private set; }
 

@@ -152,11 +152,6 @@ namespace EvteTo.VimServices.Search
          set { _startupService = value; }
       }
 
-      public LoginSpec LoginSpec
-      {
-         get { return _loginSpec; }
-      }
-
       public void ModifyServiceCollection(Service service, CollectionModifyType modifyType)
       {
          if (service == null)

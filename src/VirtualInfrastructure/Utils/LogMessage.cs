@@ -57,6 +57,12 @@ namespace VirtualInfrastructure.Utils
             writer.WriteLine("{0}<{1}>{2}</{1}>", indent, name, Escape(Format(value)));
             return;
          }
+         if (value is ManagedObject)
+         {
+            // A managed object is written as its reference: its properties are server calls.
+            writer.WriteLine("{0}<{1}>{2}</{1}>", indent, name, Escape(((ManagedObject)value).Suid));
+            return;
+         }
          if (value is Exception)
          {
             Exception e = (Exception)value;
