@@ -81,6 +81,8 @@ namespace Example
          }
          Console.WriteLine("{0}{1} ({2})", new string(' ', 2 * depth), node.Name,
             node.ManagedObject == null ? "?" : node.ManagedObject.GetType().Name);
+         // Children are loaded on demand: subscribing to them fetches them (synchronously here).
+         node.SetChildrenDataSubscription(typeof(Program), true, InvocationType.Sync);
          foreach (InventoryTreeNode child in node.childNodes) {
             PrintNode(child, depth + 1);
          }
