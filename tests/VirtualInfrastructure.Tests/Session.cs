@@ -20,11 +20,16 @@ namespace VirtualInfrastructure.Tests
          Service.Login(NewLoginSpec(Server.Url, user, password));
       }
 
-      public static VcService NewService(string url)
+      public static VcService NewClient()
       {
          ClientSpec clientSpec = ServiceManager.NewClientSpec();
          clientSpec.SoapServiceInfo = new VirtualInfrastructure.Soap.SoapServiceInfo(null);
-         VcService service = ServiceManager.NewVcService(clientSpec);
+         return ServiceManager.NewVcService(clientSpec);
+      }
+
+      public static VcService NewService(string url)
+      {
+         VcService service = NewClient();
          ConnectionSpec cnx = ServiceManager.NewConnectionSpec();
          cnx.Url = new Uri(url);
          service.InitializeTransport(cnx);
