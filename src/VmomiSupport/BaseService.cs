@@ -137,12 +137,33 @@ namespace VmomiSupport
          : Map<string, XmlNode>,
          IHeaderDictionary
       {
+         readonly IDictionary<string, XmlNode> _target;
+
          /// <summary>
-         /// Construct a HeaderDictionaryImpl object by cloning the specified content.
+         /// Construct a HeaderDictionaryImpl object over the specified content: changes made
+         /// through it are written to that dictionary too.
          /// </summary>
          public HeaderDictionaryImpl(IDictionary<string, XmlNode> dict)
             : base(dict)
          {
+            _target = dict;
+         }
+
+         public override XmlNode this[string key]
+         {
+            set { base[key] = value; _target[key] = value; }
+         }
+
+         public override void Add(string key, XmlNode value)
+         {
+            base.Add(key, value);
+            _target.Add(key, value);
+         }
+
+         public override bool Remove(string key)
+         {
+            base.Remove(key);
+            return _target.Remove(key);
          }
 
          /// <summary>
@@ -150,8 +171,6 @@ namespace VmomiSupport
          /// </summary>
          public override void Clear()
          {
-            // Clearing is refused because the dictionary is a copy; clearing it would not affect
-            // the service headers it was built from.
             throw new InvalidOperationException("This map cannot be cleared");
          }
 
@@ -949,8 +968,6 @@ namespace VmomiSupport
       /// with all future requests made from any thread through this service until the underlying connection is terminated.
       public IHeaderDictionary Headers
       {
-         // Returns a wrapper built from a copy, so adding to it does not change _soapHeaders,
-         // which MakeCombinedHeaders reads.
          get{ return new HeaderDictionaryImpl(_soapHeaders); }
       }
 
@@ -962,8 +979,6 @@ namespace VmomiSupport
       /// </summary>
       public IHeaderDictionary ThreadLocalHeaders
       {
-         // Also a copy of the calling thread's map, so changes through the returned dictionary do
-         // not reach the stored headers.
          get{ return new HeaderDictionaryImpl(ThreadLocalHeaderMap); }
       }
 

@@ -82,6 +82,8 @@ namespace VmomiSupport {
 
          // traversal spec returns specs for all types of ME we are interested in
          fSpec.ObjectSet.Append(oSpec);
+         // The view holds only the container's descendants, so the container is added itself.
+         fSpec.ObjectSet.Append(Inventory.Container.ToObjectSpec());
 
          // set prop set
          fSpec.PropSet = VmomiSupport.Inventory.Common.InventoryObjectProperties(Inventory.ExtraPropertiesRequested,

@@ -183,7 +183,7 @@ namespace VmomiSupport
        
      private bool IsViewManagerUsed
        {
-       get { return mInventoryRetriever.ViewManager != null; }
+       get { return mInventoryRetriever != null && mInventoryRetriever.ViewManager != null; }
        }
 
      /// <summary>
@@ -331,6 +331,7 @@ namespace VmomiSupport
           bool useViewManager = !_service.ClientSpec.CommandLineOptions.IsSpecified("noview");
           Vmomi.View.ViewManager viewManager =
              _service.ServiceInstanceContent.ViewManager;
+          mFirstChangeSeen = false;
           this.InventoryChangeListeners += OnFirstInventoryChange;
           if (mRetrievesEntireInventory || useViewManager)
              {
@@ -582,8 +583,8 @@ namespace VmomiSupport
           else
              {
              // An async request waits in _pendingNodeRequests until added nodes complete it,
-             // either from primary updates or from secondary-cache callbacks. Its notifier is not
-             // fired here, even when everything was already found.
+             // from primary updates, secondary-cache callbacks, or the nodes the secondary cache
+             // already holds (below).
              request = new PendingNodesRequest(
                 this, missingEntities, resultNodes, notifier
                 );
@@ -593,7 +594,7 @@ namespace VmomiSupport
           missingNodes = mSecondaryCache.GetNodes(missingEntities, invocType);
           if (request != null && missingNodes.Count > 0)
              {
-             request.MarkNodesAsAvailable(missingNodes);
+             ProcessPendingGetNodeNotifications(missingNodes);
              }
           }
        else if (notifier == null)
@@ -832,9 +833,13 @@ namespace VmomiSupport
            }
         }
 
+     /// <summary>
+     /// Only counts once the first inventory change has been applied; before that the root may
+     /// exist without its properties, while the topology's updates run on another thread.
+     /// </summary>
      public void OnTopologyCachePopulated()
         {
-        if (mWaitForTopology)
+        if (mWaitForTopology && mFirstChangeSeen)
            {
            OnPopulated();
            }
@@ -1629,6 +1634,7 @@ namespace VmomiSupport
      private void OnFirstInventoryChange(InventoryData inventory, InventoryTreeNode[] changedNodes, InventoryTreeNode[] removedNodes)
         {
         this.InventoryChangeListeners -= OnFirstInventoryChange;
+        mFirstChangeSeen = true;
         OnPopulated();
         }
      private void ExpandNodes(List<InventoryTreeNode> nodes, InvocationType invocType)
@@ -1821,6 +1827,7 @@ namespace VmomiSupport
      private readonly List<PendingNodesRequest> _pendingNodeRequests = new List<PendingNodesRequest>();
      private SyncNotifier<ManagedObject> mPriorAncestrallyAvailable;
      private readonly bool mWaitForTopology = true;
+     private volatile bool mFirstChangeSeen;
      #endregion data members
 
      #region event data members

@@ -274,21 +274,41 @@ namespace StandInServer
             {
                var mo = Data.Find(id);
                if (mo == null) continue;
-               foreach (var c in Data.Children(mo)) if (seen.Add(c.Id)) result.Add(c.Ref);
+               foreach (var c in Data.Children(mo).SelectMany(x => new[] { x }.Concat(Implied(x))))
+                  if (seen.Add(c.Id)) result.Add(c.Ref);
             }
             return result;
          }
          var container = Data.Find(vs.Container.Id);
          if (container == null) return result;
-         var todo = new Queue<MObj>(Data.Children(container));
+         var todo = new Queue<MObj>(ViewChildren(container));
          while (todo.Count > 0)
          {
             var mo = todo.Dequeue();
             if (!seen.Add(mo.Id)) continue;
             if (vs.Types.Count == 0 || vs.Types.Any(t => Data.IsA(mo.Type, t))) result.Add(mo.Ref);
-            if (vs.Recursive) foreach (var c in Data.Children(mo)) todo.Enqueue(c);
+            if (vs.Recursive) foreach (var c in ViewChildren(mo)) todo.Enqueue(c);
          }
          return result;
+      }
+
+      /// <summary>What an inventory view shows with a child of an opened folder: a datacenter's
+      /// folders, a cluster's root resource pool, a standalone compute resource's host and pool.</summary>
+      IEnumerable<MObj> Implied(MObj c)
+      {
+         if (Data.IsA(c.Type, "ClusterComputeResource"))
+            return Data.Children(c).Where(x => Data.IsA(x.Type, "ResourcePool"));
+         if (Data.IsA(c.Type, "Datacenter") || Data.IsA(c.Type, "ComputeResource")) return Data.Children(c);
+         return Enumerable.Empty<MObj>();
+      }
+
+      /// <summary>What a container view finds below an object: its inventory children, and for a
+      /// host the virtual machines it runs (a host-rooted view lists those).</summary>
+      IEnumerable<MObj> ViewChildren(MObj mo)
+      {
+         var vms = Data.IsA(mo.Type, "HostSystem") ? mo.Props["vm"] as Arr : null;
+         var onHost = vms == null ? Enumerable.Empty<MObj>() : vms.Items.OfType<Mor>().Select(m => Data.Find(m.Id)).Where(m => m != null);
+         return Data.Children(mo).Concat(onHost);
       }
 
       MObj NewServerObject(string type, string prefix, Session s, object tag)

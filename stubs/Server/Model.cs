@@ -211,12 +211,14 @@ namespace StandInServer
          return steps;
       }
 
-      /// <summary>The key of an array item, for path selectors.</summary>
+      /// <summary>The key of an array item, for path selectors; an object reference is keyed as
+      /// "WireType:id", as the client names managed-object array elements.</summary>
       public static string KeyOf(object item)
       {
          var d = item as DObj;
          if (d != null) return Text(d["key"]);
          if (item is AnyVal) return KeyOf(((AnyVal)item).V);
+         if (item is Mor) return item.ToString();
          return Text(item);
       }
 

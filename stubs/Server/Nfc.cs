@@ -151,8 +151,8 @@ namespace StandInServer
          lock (Data.Sync) return Data.NfcFiles.TryGetValue(name, out d) ? d : null;
       }
 
-      /// <summary>authd login: a session id issued here (the SOAP cookie of a logged-in session),
-      /// or USER/PASS of a known user.</summary>
+      /// <summary>authd login: a session id issued here (the SOAP cookie value of a logged-in
+      /// session, quoted or not), or USER/PASS of a known user.</summary>
       bool Authd(Stream s)
       {
          SendLine(s, "220 stand-in authd ready");
@@ -176,7 +176,7 @@ namespace StandInServer
          bool ok;
          lock (Data.Sync)
             ok = l.StartsWith("SESSION ") && proxy.StartsWith("PROXY ")
-               && _sessions.Values.Any(x => x.LoggedIn && x.Cookie == l.Substring(8).Trim());
+               && _sessions.Values.Any(x => x.LoggedIn && x.Cookie == l.Substring(8).Trim().Trim('"'));
          SendLine(s, ok ? "200 connected" : "535 session refused");
          return ok;
       }

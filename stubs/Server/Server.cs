@@ -27,14 +27,36 @@ namespace StandInServer
       public Mor MorArg(string name) { return Wire.ToMor(Arg(name)); }
    }
 
+   /// <summary>A SOAP request as received: HTTP headers, body bytes and the parsed envelope.</summary>
+   public sealed class Request
+   {
+      public System.Collections.Specialized.NameValueCollection Headers;
+      public byte[] Body;
+      public XmlDocument Envelope;
+   }
+
    public sealed partial class Server : IDisposable
    {
       public const string CookieName = "evteto_soap_session";
       public readonly Inventory Data;
       public int Port { get; private set; }
-      /// <summary>While set, HTTP requests are dropped unanswered (a lost connection, for tests).</summary>
-      public volatile bool Offline;
+      /// <summary>While set, the server does not listen: connections are refused (a lost connection, for tests).</summary>
+      public bool Offline
+      {
+         get { return _offline; }
+         set
+         {
+            lock (_requests)
+            {
+               if (value == _offline) return;
+               _offline = value;
+               if (value) _listener.Close(); else Listen();
+            }
+         }
+      }
+      volatile bool _offline;
       HttpListener _listener;
+      readonly Dictionary<string, Request> _requests = new Dictionary<string, Request>();
       volatile bool _stopped;
       long _nextId;
       readonly Dictionary<string, Session> _sessions = new Dictionary<string, Session>();
@@ -101,22 +123,40 @@ namespace StandInServer
       /// port) for authd/NFC, serving until Stop.</summary>
       public void Start(int port, int nfcPort = 0)
       {
-         if (port == 0)
-         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-         }
-         Port = port;
          _stopped = false;
+         // A free port is probed and then bound; another server may take it in between: retry.
+         for (int tries = 0; ; tries++)
+         {
+            Port = port != 0 ? port : FreePort();
+            try
+            {
+               Listen();
+               break;
+            }
+            catch (Exception e) when (port == 0 && tries < 20 && (e is HttpListenerException || e is SocketException))
+            {
+            }
+         }
          StartNfc(nfcPort);
-         Data.SetPort(port, NfcPort);
-         _listener = new HttpListener();
-         _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-         _listener.Start();
-         var t = new Thread(Loop) { IsBackground = true, Name = "StandInServer" };
-         t.Start();
+         Data.SetPort(Port, NfcPort);
+      }
+
+      static int FreePort()
+      {
+         var probe = new TcpListener(IPAddress.Loopback, 0);
+         probe.Start();
+         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+         probe.Stop();
+         return port;
+      }
+
+      void Listen()
+      {
+         var l = new HttpListener();
+         l.Prefixes.Add("http://127.0.0.1:" + Port + "/");
+         l.Start();
+         _listener = l;
+         new Thread(() => Loop(l)) { IsBackground = true, Name = "StandInServer" }.Start();
       }
 
       public string Url { get { return "http://127.0.0.1:" + Port + "/sdk"; } }
@@ -137,25 +177,58 @@ namespace StandInServer
          Data.Change(() => { foreach (var s in _sessions.Values.ToList()) End(s); });
       }
 
+      /// <summary>Lists the peer's own endpoints in this server's service directory, as linked
+      /// servers do. Two stand-ins from one data file share its instance UUID, so a peer that has
+      /// this server's UUID first gets a new one (in its about info and its endpoints' UUIDs and
+      /// names).</summary>
+      public void ListPeer(Server peer)
+      {
+         string own = (string)Data.Get("ServiceInstance", "content.about.instanceUuid");
+         string theirs = (string)peer.Data.Get("ServiceInstance", "content.about.instanceUuid");
+         if (own == theirs)
+         {
+            string fresh = Guid.NewGuid().ToString();
+            peer.Data.Change(() =>
+            {
+               peer.Data.Set("ServiceInstance", "content.about.instanceUuid", fresh);
+               foreach (DObj e in ((Arr)peer.Data.Get("ServiceDirectory", "endpoint")).Items)
+                  if ((string)e["instanceUuid"] == theirs)
+                  {
+                     e["instanceUuid"] = fresh;
+                     e["instanceName"] = ((string)e["instanceName"]).Replace(theirs, fresh);
+                  }
+            });
+            theirs = fresh;
+         }
+         var listed = ((Arr)peer.Data.Get("ServiceDirectory", "endpoint")).Items.Where(e => (string)((DObj)e)["instanceUuid"] == theirs).ToList();
+         Data.Change(() => ((Arr)Data.Get("ServiceDirectory", "endpoint")).Items.AddRange(listed));
+      }
+
+      /// <summary>The last request of an operation as received (for tests to see the wire), or null.</summary>
+      public Request LastRequest(string op)
+      {
+         Request r;
+         lock (_requests) return _requests.TryGetValue(op, out r) ? r : null;
+      }
+
       /// <summary>Sessions logged in now (for tests).</summary>
       public int LoggedInSessions { get { lock (Data.Sync) return _sessions.Values.Count(s => s.LoggedIn); } }
 
-      void Loop()
+      void Loop(HttpListener l)
       {
-         while (!_stopped)
+         while (!_stopped && l.IsListening)
          {
             HttpListenerContext ctx;
-            try { ctx = _listener.GetContext(); }
-            catch (Exception) { if (_stopped) return; continue; }
-            new Thread(() => Handle(ctx)) { IsBackground = true }.Start();
+            try { ctx = l.GetContext(); }
+            catch (Exception) { continue; }
+            new Thread(() => Handle(ctx, l)) { IsBackground = true }.Start();
          }
       }
 
-      void Handle(HttpListenerContext ctx)
+      void Handle(HttpListenerContext ctx, HttpListener l)
       {
          try
          {
-            if (Offline) { ctx.Response.Abort(); return; }
             string path = ctx.Request.Url.AbsolutePath;
             byte[] body;
             int status = 200;
@@ -177,6 +250,11 @@ namespace StandInServer
                status = 404;
                type = "text/plain";
                body = Encoding.UTF8.GetBytes("Not found: " + path);
+            }
+            if (!l.IsListening)   // went offline meanwhile: the request is not served
+            {
+               status = 503;
+               body = new byte[0];
             }
             ctx.Response.StatusCode = status;
             ctx.Response.ContentType = type;
@@ -220,17 +298,21 @@ namespace StandInServer
          string opName = "Unknown";
          try
          {
+            var raw = new MemoryStream();
+            ctx.Request.InputStream.CopyTo(raw);
             var doc = new XmlDocument();
-            doc.Load(ctx.Request.InputStream);
+            doc.Load(new MemoryStream(raw.ToArray()));
             var bodyEl = Wire.Kid(doc.DocumentElement, "Body");
             var op = Wire.Kids(bodyEl).FirstOrDefault();
             if (op == null) throw new Fault("InvalidRequest", "The request has no operation");
             opName = op.LocalName;
+            lock (_requests) _requests[opName] = new Request { Headers = ctx.Request.Headers, Body = raw.ToArray(), Envelope = doc };
             object result;
             lock (Data.Sync)
             {
                var call = new Call { Op = op, S = s, This = Wire.ToMor(Wire.Kid(op, "_this")) };
                result = Dispatch(call);
+               Monitor.PulseAll(Data.Sync);   // waiting WaitForUpdates see the filters and views a call changed
             }
             return Wire.Response(opName, result);
          }

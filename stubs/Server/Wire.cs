@@ -112,12 +112,13 @@ namespace StandInServer
          return ms.ToArray();
       }
 
-      /// <summary>A fault as a LocalizedMethodFault value (for missing sets).</summary>
+      /// <summary>A fault as a LocalizedMethodFault value (for missing sets); written with its xsi:type,
+      /// as the bindings declare those fields MethodFault.</summary>
       public static DObj Localized(Fault f)
       {
          var fd = new DObj(f.Detail.Type);
          fd.Fields.AddRange(f.Detail.Fields);
-         return new DObj("LocalizedMethodFault", true).With("fault", fd, "localizedMessage", f.Message);
+         return new DObj("LocalizedMethodFault").With("fault", fd, "localizedMessage", f.Message);
       }
 
       // ---- reading requests (by local names; namespaces and prefixes are ignored) ----

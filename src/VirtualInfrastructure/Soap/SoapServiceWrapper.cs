@@ -773,10 +773,12 @@ namespace VirtualInfrastructure.Soap {
 
         private void OnTryInvokeAsyncCompleted(SoapWebRequest wr) {
             MethodInvocationSoapImpl mi = wr.MethodInvocation;
-            // Completions for invocations already removed, for example by KillRemainingInvocations
-            // during TerminateConnection, are not parsed. They end as a silent "Discarded
-            // Invocation" with no return value.
-            if (_pendingInvokes.ContainsKey(mi.InvocationNumber)) {
+            // The invocation leaves the pending list before its reply is handled, so a graceful
+            // shutdown begun while handling it (NotAuthenticated) does not wait for it. Completions
+            // for invocations already removed, for example by KillRemainingInvocations during
+            // TerminateConnection, are not parsed. They end as a silent "Discarded Invocation"
+            // with no return value.
+            if (_pendingInvokes.Remove(mi.InvocationNumber)) {
                 try {
                     HandleInvokeCompleted(wr);
                     ManualResetEvent signal = mi.SoapInfo.Signal;

@@ -396,6 +396,7 @@ namespace VirtualInfrastructure.Updates
                 // removed rather than kept.
                 if (_state == FilterTicketState.DONE)
                 {
+                    _filter = filter;
                     Dispose();
                     return;
                 }

@@ -650,7 +650,7 @@ namespace VmomiSupport.Inventory
          else if (propName == MetaTypes.Vmomi.Dvs.DistributedVirtualPortgroup.PropertyPath.Config.Key) {
             (node as DVPortgroupNode).Key = (string)propVal;
          }
-         else if (propName == MetaTypes.Vmomi.Dvs.DistributedVirtualPortgroup.PropertyPath.Config.NumPorts){
+         else if (node is DVPortgroupNodeImpl && propName == MetaTypes.Vmomi.Dvs.DistributedVirtualPortgroup.PropertyPath.Config.NumPorts){
             //bug 745081 (VC4.0)
             if (node is DVPortgroupNodeImpl) {
                ((DVPortgroupNodeImpl)node).NumPorts = (int)propVal;

@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Timers;
+using System.Xml;
+using VirtualInfrastructure.Exceptions;
+using VirtualInfrastructure.Soap;
+using VmomiSupport;
+using VmomiSupport.Services;
+using Xunit;
+
+namespace VirtualInfrastructure.Tests
+{
+   /// <summary>
+   /// Job 3: keeping the session. The transport's keepalive (15 min) and ping (60 s) timers are
+   /// fired by calling their Elapsed handlers, as the timers would.
+   /// </summary>
+   public class SessionTests
+   {
+      static SoapServiceWrapper Wrapper(VcService service)
+      {
+         return ((SoapTransport)((ServiceInternal)service).Transport).SSW;
+      }
+
+      static Timer TimerOf(VcService service, string field)
+      {
+         return (Timer)typeof(SoapServiceWrapper).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Wrapper(service));
+      }
+
+      static void Fire(VcService service, string handler)
+      {
+         typeof(SoapServiceWrapper).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(Wrapper(service), new object[] { null, null });
+      }
+
+      static BlockingCollection<ServiceEventArgs> Events(VcService service)
+      {
+         var events = new BlockingCollection<ServiceEventArgs>();
+         service.EventListeners += events.Add;
+         return events;
+      }
+
+      static ServiceEventArgs Next(BlockingCollection<ServiceEventArgs> events, ServiceEventType type)
+      {
+         ServiceEventArgs e;
+         string seen = "";
+         while (events.TryTake(out e, 20000)) {
+            if (e.EventType == type) return e;
+            seen += e.EventType + " " + e.Error + "; ";
+         }
+         throw new Xunit.Sdk.XunitException("no " + type + " event; seen " + seen);
+      }
+
+      static Dictionary<string, string> Headers(StandInServer.Request r)
+      {
+         var header = r.Envelope.GetElementsByTagName("Header", "http://schemas.xmlsoap.org/soap/envelope/").Cast<XmlElement>().Single();
+         return header.ChildNodes.Cast<XmlElement>().ToDictionary(e => e.LocalName, e => e.InnerText);
+      }
+
+      [Fact]
+      public void KeepaliveSendsCurrentTimeWithTheCustomHeaders()
+      {
+         using (var session = new Session()) {
+            Assert.True(TimerOf(session.Service, "_keepAliveTimer").Enabled);
+            Assert.True(TimerOf(session.Service, "_pingTimer").Enabled);
+            session.Service.Headers.AddText("clientTag", "desk-1");
+            session.Service.ThreadLocalHeaders.AddText("callTag", "once");
+            session.Service.ServiceInstance.CurrentTime();
+            var first = Headers(session.Server.LastRequest("CurrentTime"));
+            Assert.Equal("desk-1", first["clientTag"]);
+            Assert.Equal("once", first["callTag"]);
+            Assert.Matches("^[0-9A-F]{8}-[0-9A-F]{8}$", first["operationID"]);
+
+            // the keepalive is a CurrentTime call; thread headers were for one call only
+            Fire(session.Service, "ServerKeepalive");
+            var keepalive = Headers(session.Server.LastRequest("CurrentTime"));
+            Assert.Equal("desk-1", keepalive["clientTag"]);
+            Assert.False(keepalive.ContainsKey("callTag"));
+            Assert.NotEqual(first["operationID"], keepalive["operationID"]);
+            Assert.True(TimerOf(session.Service, "_keepAliveTimer").Enabled);
+         }
+      }
+
+      [Fact]
+      public void DroppedAndRestoredConnection()
+      {
+         using (var session = new Session()) {
+            LoginMain.SetupMultiServiceGroup((VcServiceInternal)session.Service);   // as StartLogin does
+            var events = Events(session.Service);
+            Vmomi.ServiceInstance si = session.Service.ServiceInstance;
+            session.Server.Offline = true;
+            // refused calls make the transport ping the server (GET .../vimService?wsdl): it fails too
+            Assert.Throws<ConnectionError>(() => si.CurrentTime());
+            Assert.Throws<ConnectionError>(() => si.CurrentTime());
+            Next(events, ServiceEventType.ConnectionDropped);
+            Assert.False(session.Service.Connected);
+
+            session.Server.Offline = false;
+            Fire(session.Service, "OnPhysicalPingTimerElapsed");
+            Next(events, ServiceEventType.ConnectionRestored);
+            Assert.True(session.Service.Connected);
+            Assert.True(session.Service.UpdatesManager.Enabled);
+            si.CurrentTime();
+         }
+      }
+
+      [Fact]
+      public void NotAuthenticatedEndsTheSession()
+      {
+         using (var session = new Session()) {
+            var events = Events(session.Service);
+            session.Server.EndAllSessions();
+            Assert.Throws<SilentException>(() => session.Service.ServiceInstanceContent.SessionManager.GetCurrentSession());
+            Assert.IsType<Vmomi.Fault.NotAuthenticated>(Next(events, ServiceEventType.LoggedOut).Error);
+            Assert.False(session.Service.Connected);
+            Assert.Throws<SilentException>(() => session.Service.ServiceInstance.CurrentTime());
+         }
+      }
+   }
+}
