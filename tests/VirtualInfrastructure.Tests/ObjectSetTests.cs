@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using VirtualInfrastructure.ObjectSetProvider;
+using VirtualInfrastructure.Utils;
 using VmomiSupport;
 using VmomiSupport.Providers;
 using Vmomi;
@@ -28,6 +29,11 @@ namespace VirtualInfrastructure.Tests
       static string Ids<T>(IEnumerable<ObjectView<T>> set) where T : ManagedObject
       {
          return Ids(set.Select(v => v.Entity));
+      }
+
+      static string Names<T>(IEnumerable<ObjectView<T>> set)
+      {
+         return string.Join(" ", set.Select(v => v.Properties.Count == 0 ? "?" : (string)v.Properties[0].Val).OrderBy(x => x));
       }
 
       /// <summary>Loads the inventory (topology) as the login's post-login step does.</summary>
@@ -129,18 +135,24 @@ namespace VirtualInfrastructure.Tests
       {
          using (var s = new Session()) {
             var full = Factory.NewFullUpdatesObjectSetProvider<VirtualMachine>(Mo<HostSystem>(s, "host-10"), typeof(VirtualMachine));
+            full.PropertiesToRetrieve = new ImmutableSet<PropertyPath>(new[] { VmomiSupport.MetaTypes.Vmomi.ManagedEntity.PropertyPath.Name });
             Assert.Equal("vm-30 vm-31 vm-33", Ids(full.GetObjectSet()));
             var q = new BlockingCollection<string>();
-            full.SubscribeForUpdates(a => q.Add(a.Error != null ? a.Error.Message : Ids(a.ObjectSet)));
-            Assert.Equal("vm-30 vm-31 vm-33", Delta(q));
+            full.SubscribeForUpdates(a => q.Add(a.Error != null ? a.Error.Message : Names(a.ObjectSet)));
+            Assert.Equal("app-01 template-linux web-01", Delta(q));
             s.Server.Data.Remove("vm-30");
-            Assert.Equal("vm-31 vm-33", Delta(q));
+            Assert.Equal("app-01 template-linux", Delta(q));
+            s.Server.Data.Set("vm-31", "name", "app-02");
+            Assert.Equal("app-02 template-linux", Delta(q));
 
-            var live = Factory.NewLiveFilterOrderObjectSetProvider<VirtualMachine>(s.Service, false, Mo<Datastore>(s, "datastore-41"), typeof(VirtualMachine), 1);
+            // polled every second, filtered on the name
+            var live = Factory.NewLiveFilterOrderObjectSetProvider<VirtualMachine>(s.Service, false, Mo<Datastore>(s, "datastore-40"), typeof(VirtualMachine), 1);
+            live.FilteringCriteria = new ImmutableSet<FilterCriterion>(new[] { new FilterCriterion(
+               VmomiSupport.MetaTypes.Vmomi.ManagedEntity.PropertyPath.Name, EvteTo.VimServices.Search.ComparisonOperator.BeginsWith, "APP") });
             var lq = new BlockingCollection<string>();
             live.SubscribeForUpdates(a => lq.Add(a.Error != null ? a.Error.Message : Ids(a.ObjectSet)));
-            Assert.Equal("vm-32", Delta(lq));
-            s.Server.Data.Remove("vm-32");
+            Assert.Equal("vm-31", Delta(lq));
+            s.Server.Data.Remove("vm-31");
             while (Delta(lq) != "") { }
             Assert.Equal("", Ids(live.GetObjectSet()));
          }
