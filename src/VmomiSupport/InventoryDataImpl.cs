@@ -379,21 +379,31 @@ namespace VmomiSupport
        }
      /// <summary>
      /// Walks the requests backwards so that completed ones can be removed by index while the loop
-     /// runs. Each request is notified at most once, when it becomes complete.
+     /// runs. Each request is notified at most once, when it becomes complete: requests complete
+     /// on the updates threads and on the caller's, so they are taken out under the lock and
+     /// notified after it.
      /// </summary>
      private void ProcessPendingGetNodeNotifications(IList<InventoryTreeNodeInternal> nodes)
        {
-       for (int reqIdx = _pendingNodeRequests.Count -1; reqIdx >= 0; reqIdx--)
+       List<PendingNodesRequest> completed = new List<PendingNodesRequest>();
+       lock (_pendingNodeRequests)
           {
-          PendingNodesRequest request = _pendingNodeRequests[reqIdx];
-          request.MarkNodesAsAvailable(nodes);
-          if (request.IsComplete)
+          for (int reqIdx = _pendingNodeRequests.Count -1; reqIdx >= 0; reqIdx--)
              {
-             List<InventoryTreeNode> reqdNodes =
-                new List<InventoryTreeNode>(request.NodesByEntity.Values);
-             request.Notifier.Notify(reqdNodes.ToArray());
-             _pendingNodeRequests.RemoveAt(reqIdx);
+             PendingNodesRequest request = _pendingNodeRequests[reqIdx];
+             request.MarkNodesAsAvailable(nodes);
+             if (request.IsComplete)
+                {
+                completed.Add(request);
+                _pendingNodeRequests.RemoveAt(reqIdx);
+                }
              }
+          }
+       foreach (PendingNodesRequest request in completed)
+          {
+          List<InventoryTreeNode> reqdNodes =
+             new List<InventoryTreeNode>(request.NodesByEntity.Values);
+          request.Notifier.Notify(reqdNodes.ToArray());
           }
        }
 
@@ -588,7 +598,10 @@ namespace VmomiSupport
              request = new PendingNodesRequest(
                 this, missingEntities, resultNodes, notifier
                 );
-             _pendingNodeRequests.Add(request);
+             lock (_pendingNodeRequests)
+                {
+                _pendingNodeRequests.Add(request);
+                }
              invocType = InvocationType.Async;
              }
           missingNodes = mSecondaryCache.GetNodes(missingEntities, invocType);

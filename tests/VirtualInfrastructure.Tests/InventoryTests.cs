@@ -64,20 +64,6 @@ namespace VirtualInfrastructure.Tests
          return string.Join(" ", objs.Select(o => o == null ? "-" : o.Id));
       }
 
-      /// <summary>A service logged in to the server with the given client options.</summary>
-      static VcService Login(StandInServer.Server server, params string[] options)
-      {
-         ClientSpec clientSpec = ServiceManager.NewClientSpec();
-         clientSpec.SoapServiceInfo = new VirtualInfrastructure.Soap.SoapServiceInfo(null);
-         clientSpec.CommandLineOptions = new CommandLine(options);
-         VcService svc = ServiceManager.NewVcService(clientSpec);
-         ConnectionSpec cnx = ServiceManager.NewConnectionSpec();
-         cnx.Url = new Uri(server.Url);
-         svc.InitializeTransport(cnx);
-         svc.Login(Session.NewLoginSpec(server.Url, "admin", "secret"));
-         return svc;
-      }
-
       [Fact]
       public void InventoryViewLoadsTheRootExpandsChildrenAndFollowsChanges()
       {
@@ -119,11 +105,11 @@ namespace VirtualInfrastructure.Tests
       [InlineData("container view")]
       public void NoViewAndContainerViewPathsLoadTheWholeTree(string path)
       {
-         using (var server = new StandInServer.Server()) {
-            server.Start(0);
-            VcService svc = Login(server, path == "-noview" ? new[] { path } : new string[0]);
-            InventoryData inv = svc.Inventory;
-            if (path == "container view") {
+         using (var s = new Session()) {
+            InventoryData inv = s.Service.Inventory;
+            if (path == "-noview") {
+               s.Service.ClientSpec.CommandLineOptions = new CommandLine(new[] { path });
+            } else {
                inv.RetrievesEntireInventory = true;
                inv.Snapshot = true;
                inv.Container = inv.RootFolder;
@@ -132,8 +118,7 @@ namespace VirtualInfrastructure.Tests
             Load(inv);
             Assert.Equal(25, Subtree(inv.Root).Select(n => n.ManagedObject.Id).Distinct().Count());
             Assert.Equal("Datacenters/DC1/host/Cluster1/Resources/vApp1/app-01",
-                         PathOf(inv.GetNode(Mo<VirtualMachine>(svc, "vm-31"))));
-            svc.Logout();
+                         PathOf(inv.GetNode(Mo<VirtualMachine>(s.Service, "vm-31"))));
          }
       }
 
