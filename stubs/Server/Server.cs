@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Xml;
@@ -55,6 +56,22 @@ namespace StandInServer
          }
       }
       volatile bool _offline;
+
+      /// <summary>The next call of this operation gets no reply: its connection is closed once the
+      /// request is read (a connection broken mid-call, for tests).</summary>
+      public void CutNext(string op) { _cut = op; }
+      string _cut;
+
+      /// <summary>Closes the connection under a request. Mono's listener cannot (its Response.Abort
+      /// sends an empty reply), so there the socket is taken from the listener's connection.</summary>
+      static void Cut(HttpListenerContext ctx)
+      {
+         const BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Instance;
+         object cnc = typeof(HttpListenerContext).GetProperty("Connection", hidden)?.GetValue(ctx);
+         ((Socket)cnc?.GetType().GetField("sock", hidden)?.GetValue(cnc))?.Close();
+         ctx.Response.Abort();
+      }
+
       HttpListener _listener;
       readonly Dictionary<string, Request> _requests = new Dictionary<string, Request>();
       volatile bool _stopped;
@@ -237,6 +254,7 @@ namespace StandInServer
             {
                Session s = SessionOf(ctx);
                body = Soap(ctx, s, out status);
+               if (body == null) { Cut(ctx); return; }
                ctx.Response.AddHeader("Set-Cookie", CookieName + "=\"" + s.Cookie + "\"; Path=/; HttpOnly;");
             }
             else if (path.StartsWith("/sdk/vimService"))
@@ -307,6 +325,8 @@ namespace StandInServer
             if (op == null) throw new Fault("InvalidRequest", "The request has no operation");
             opName = op.LocalName;
             lock (_requests) _requests[opName] = new Request { Headers = ctx.Request.Headers, Body = raw.ToArray(), Envelope = doc };
+            string cut = _cut;
+            if (cut == opName && Interlocked.CompareExchange(ref _cut, null, cut) == cut) return null;
             object result;
             lock (Data.Sync)
             {

@@ -118,5 +118,35 @@ namespace VirtualInfrastructure.Tests
             Assert.Throws<SilentException>(() => session.Service.ServiceInstance.CurrentTime());
          }
       }
+
+      [Fact]
+      public void CutConnectionLogsInAgainOnlyWithAutoRelogin()
+      {
+         using (var server = new StandInServer.Server()) {
+            server.Start(0);
+            // a passthrough login is kept for relogin (a password login is not)
+            VcService service = Session.NewService(server.Url);
+            LoginSpec spec = Session.NewLoginSpec(server.Url, null, null);
+            spec.UsePassthroughAuth = true;
+            service.Login(spec);
+            var events = Events(service);
+
+            service.AutoRelogin = false;
+            server.CutNext("CurrentTime");
+            Assert.Throws<ConnectionError>(() => service.ServiceInstance.CurrentTime());
+            Next(events, ServiceEventType.ConnectionBroken);
+            Assert.False(service.Connected);
+            Assert.Equal(1, server.LoggedInSessions);
+
+            service.AutoRelogin = true;
+            server.CutNext("CurrentTime");
+            Assert.Throws<ConnectionError>(() => service.ServiceInstance.CurrentTime());
+            Next(events, ServiceEventType.ConnectionReestablished);
+            Assert.True(service.Connected);
+            Assert.Equal(2, server.LoggedInSessions);
+            Assert.Equal(Environment.UserName, service.ServiceInstanceContent.SessionManager.GetCurrentSession().UserName);
+            service.Logout();
+         }
+      }
    }
 }

@@ -843,7 +843,7 @@ namespace VirtualInfrastructure.Soap {
                 return;
             }
 
-            lock (_errorLock) {
+            lock (_connectionStateLock) {
                 // Once disconnected, errors are only made silent and prefixed with the server
                 // name. No further state change or notification happens.
                 if (ConnectionState == ConnectState.Disconnected) {
