@@ -137,7 +137,10 @@ namespace VirtualInfrastructure.Tests
          using (var session = new Session()) {
             EvcDataManager evc = session.Service.EvcDataManager;
             evc.Initialize(session.Service.ServiceInstance);
-            for (int i = 0; i < 250 && evc.EvcModes.Count == 0; i++) Thread.Sleep(20);
+            for (int i = 0; i < 250 && evc.EvcModes.Count < 3; i++) Thread.Sleep(20);
+            // the lookup is one map for the process: an earlier login may have filled it before this
+            // reply, which then rebuilds it
+            Thread.Sleep(500);
             Assert.Equal(new[] { "intel-gen1", "intel-gen2", "amd-gen1" }, evc.EvcModes.Select(m => m.Key).ToArray());
             Assert.Equal("Intel generation 2", evc.EvcModeForKey["intel-gen2"].Label);
             Assert.Equal(new[] { "intel-gen1", "intel-gen2" }, evc.EvcModesForVendor["intel"].Select(m => m.Key).ToArray());

@@ -60,8 +60,11 @@ namespace VirtualInfrastructure.Tests
 
                string[] lines = warning.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
                Assert.Equal(Strings.MultiVC_PeerServerIssues, lines[0]);
-               Assert.Equal("    " + string.Format(Strings.MultiVC_CantAuthenticateServer, "127.0.0.1"), lines[2]);
-               Assert.StartsWith("    127.0.0.1: ", lines[3]);
+               // c and d are reported in either order
+               string cantAuthenticate = "    " + string.Format(Strings.MultiVC_CantAuthenticateServer, "127.0.0.1");
+               string[] issues = { lines[2], lines[3] };
+               Assert.Contains(cantAuthenticate, issues);
+               Assert.Contains(issues, line => line != cantAuthenticate && line.StartsWith("    127.0.0.1: "));
                MultiServiceGroup2 group = (MultiServiceGroup2)service.MultiServiceGroup;
                Service[] services = group.ParticipatingServices;
                Assert.Equal(2, services.Length);

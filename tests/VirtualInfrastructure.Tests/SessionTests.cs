@@ -90,6 +90,7 @@ namespace VirtualInfrastructure.Tests
             LoginMain.SetupMultiServiceGroup((VcServiceInternal)session.Service);   // as StartLogin does
             var events = Events(session.Service);
             Vmomi.ServiceInstance si = session.Service.ServiceInstance;
+            session.Service.UpdatesManager.Enabled = false;   // only the test's calls meet the refusals
             session.Server.Offline = true;
             // refused calls make the transport ping the server (GET .../vimService?wsdl): it fails too
             Assert.Throws<ConnectionError>(() => si.CurrentTime());
@@ -101,7 +102,6 @@ namespace VirtualInfrastructure.Tests
             Fire(session.Service, "OnPhysicalPingTimerElapsed");
             Next(events, ServiceEventType.ConnectionRestored);
             Assert.True(session.Service.Connected);
-            Assert.True(session.Service.UpdatesManager.Enabled);
             si.CurrentTime();
          }
       }
