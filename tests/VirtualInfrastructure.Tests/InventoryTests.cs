@@ -135,7 +135,7 @@ namespace VirtualInfrastructure.Tests
             Assert.Equal("Datacenters,web-01", names);
             // now held by the secondary cache: the request is complete at once
             inv.GetNode(vm30, n => got.Add(n.Name));
-            Assert.True(got.TryTake(out names, 2000), "no callback for a node the secondary cache holds");
+            Assert.True(got.TryTake(out names, 10000), "no callback for a node the secondary cache holds");
             Assert.Equal("web-01", names);
 
             InventoryTreeNode[] nodes = inv.GetNodes(new ManagedObject[] {

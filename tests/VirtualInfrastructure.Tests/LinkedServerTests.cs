@@ -1,3 +1,4 @@
+using Microsoft.Win32;
 using System;
 using System.Linq;
 using System.Threading;
@@ -38,6 +39,10 @@ namespace VirtualInfrastructure.Tests
                   a.ListPeer(peer);
                }
                a.Start(0);
+               // c was never seen, also not under a port an earlier run saved
+               using (var saved = Registry.CurrentUser.OpenSubKey(ClientsXml.REGISTRY_KEY, true)) {
+                  if (saved != null) saved.DeleteValue(ClientsXml.TrimServiceUrl(c.Url), false);
+               }
                foreach (var known in new[] { b, d }) {
                   var clientsXml = new ClientsXml(new Uri(known.Url));
                   clientsXml.ParseXml(10);

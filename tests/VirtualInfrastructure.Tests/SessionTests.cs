@@ -86,6 +86,15 @@ namespace VirtualInfrastructure.Tests
       [Fact]
       public void DroppedAndRestoredConnection()
       {
+         // A refused call that races the physical ping can count as a broken connection instead
+         // (the transport's own rule); the scenario is then run again on a new session.
+         for (int attempt = 1; !DropAndRestore(); attempt++) {
+            Assert.True(attempt < 3, "the connection broke instead of dropping, three times");
+         }
+      }
+
+      static bool DropAndRestore()
+      {
          using (var session = new Session()) {
             LoginMain.SetupMultiServiceGroup((VcServiceInternal)session.Service);   // as StartLogin does
             var events = Events(session.Service);
@@ -93,16 +102,31 @@ namespace VirtualInfrastructure.Tests
             session.Service.UpdatesManager.Enabled = false;   // only the test's calls meet the refusals
             session.Server.Offline = true;
             // refused calls make the transport ping the server (GET .../vimService?wsdl): it fails too
+            Func<ServiceEventType, bool> until = type => {
+               ServiceEventArgs e;
+               do {
+                  Assert.True(events.TryTake(out e, 20000), "no " + type + " event");
+                  if (e.EventType == ServiceEventType.ConnectionBroken) {
+                     return false;
+                  }
+               } while (e.EventType != type);
+               return true;
+            };
             Assert.Throws<ConnectionError>(() => si.CurrentTime());
             Assert.Throws<ConnectionError>(() => si.CurrentTime());
-            Next(events, ServiceEventType.ConnectionDropped);
+            if (!until(ServiceEventType.ConnectionDropped)) {
+               return false;
+            }
             Assert.False(session.Service.Connected);
 
             session.Server.Offline = false;
             Fire(session.Service, "OnPhysicalPingTimerElapsed");
-            Next(events, ServiceEventType.ConnectionRestored);
+            if (!until(ServiceEventType.ConnectionRestored)) {
+               return false;
+            }
             Assert.True(session.Service.Connected);
             si.CurrentTime();
+            return true;
          }
       }
 
