@@ -206,6 +206,11 @@ namespace VmomiSupport
 			return new ExtensionService(clientSpec, auxData);
 		}
 		
+		public static UserPreferences NewUserPreferences(NamedStringRepository repository)
+		{
+			return new VmomiSupport.Persistence.UserPreferencesImpl(repository);
+		}
+		
 		/// <summary>
 		/// A webserver endpoint whose instance name contains the UUID wins at once; otherwise the
 		/// last one whose UUID equals it is used.

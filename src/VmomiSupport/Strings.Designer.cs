@@ -418,14 +418,14 @@ namespace VmomiSupport
 			get { return ResourceManager.GetString("FaultTolerance.State.Starting", resourceCulture); }
 		}
 
-		internal static string InventoryData_NewCluster
+		internal static string InventoryData_NewClusterComputeResource
 		{
-			get { return ResourceManager.GetString("InventoryData.NewCluster", resourceCulture); }
+			get { return ResourceManager.GetString("InventoryData.NewClusterComputeResource", resourceCulture); }
 		}
 
-		internal static string InventoryData_NewClusterParam
+		internal static string InventoryData_NewClusterComputeResourceParam
 		{
-			get { return ResourceManager.GetString("InventoryData.NewClusterParam", resourceCulture); }
+			get { return ResourceManager.GetString("InventoryData.NewClusterComputeResourceParam", resourceCulture); }
 		}
 
 		internal static string InventoryData_NewDatacenter

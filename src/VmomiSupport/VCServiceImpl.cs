@@ -545,9 +545,11 @@ namespace VmomiSupport
                if (Connected)
                {
                   VmomiSupport.Services.MultiServiceGroupInternal group = (VmomiSupport.Services.MultiServiceGroupInternal)MultiServiceGroup;
+                  if (group == null) { return true; }
                   List<VmomiSupport.Services.ServiceInternal> services = new List<VmomiSupport.Services.ServiceInternal>(group.ParticipatingServices);
                   // A service missing from the group's participants is added back and the event is
-                  // swallowed; it is only passed on when the service was already participating.
+                  // swallowed; it is passed on when the service was already participating or has
+                  // no group.
                   if (!services.Contains(this))
                   {
                      services.Add(this);
@@ -1073,6 +1075,7 @@ namespace VmomiSupport
 
       public void Logout()
       {
+         UpdatesManager.Enabled = false;
          LogoutInternal();
          Reinitialize();
       }

@@ -153,10 +153,25 @@ namespace StandInServer
          else if (mo.Type == "PropertyFilter" && first == "partialUpdates") top = ((Filter)mo.Tag).Partial;
          else if (mo.Tag is CollectorState && first == "filter")
             top = new Arr("ManagedObjectReference", ((CollectorState)mo.Tag).Filters.Values.Select(f => (object)Data.Find(f.Id).Ref));
+         else if (first == "effectiveRole" && s != null) top = RoleOf(mo, s.User) ?? mo.Props[first];
          else top = mo.Props[first];
          var rest = steps.ToList();
          rest[0] = new KeyValuePair<string, string>("", rest[0].Value);
          return Values.Follow(top, rest);
+      }
+
+      /// <summary>The role of the user's nearest permission on the entity, or one that propagates
+      /// from an ancestor; null when the user has none.</summary>
+      Arr RoleOf(MObj mo, string user)
+      {
+         for (MObj e = mo; e != null; e = Data.Find(Values.Text(e.Props["parent"])))
+         {
+            var perms = e.Props["permission"] as Arr;
+            var p = perms == null ? null : perms.Items.OfType<DObj>().FirstOrDefault(x =>
+               (string)x["principal"] == user && (e == mo || true.Equals(x["propagate"])));
+            if (p != null) return new Arr("int", new[] { p["roleId"] });
+         }
+         return null;
       }
 
       IEnumerable<string> AllProps(MObj mo)

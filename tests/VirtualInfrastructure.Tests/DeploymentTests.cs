@@ -137,7 +137,8 @@ namespace VirtualInfrastructure.Tests
       public void DeploymentScoutFindsTheClientOfAServerVersion()
       {
          using (var layout = new ClientLayout()) {
-            layout.AddClient("Client4", "4.0.0", "4.0.2");
+            // a lower-case folder, as the registry cache gives it back under Mono
+            layout.AddClient("client4", "4.0.0", "4.0.2");
             layout.RunInHost(typeof(InHost).GetMethod(nameof(InHost.FindClient)));
          }
       }
@@ -150,11 +151,16 @@ namespace VirtualInfrastructure.Tests
             DeploymentScout.Init(DeploymentScout.InitMode.Normal);
             Func<string, string, string> find = (version, patch) =>
                DeploymentScout.GetVIAssemblyPath(new ClientsXml { ExpectedClientVersion = version, ClientPatchVersion = patch });
-            Assert.Equal(Path.Combine(DeploymentScout.BaseDeploymentDir, "Client4", "VI.dll"), find("4.0.0", "4.0.1"));
+            Assert.Equal(Path.Combine(DeploymentScout.BaseDeploymentDir, "client4", "VI.dll"), find("4.0.0", "4.0.1"));
             Assert.NotNull(find("4.0", null));
             Assert.Null(find("4.0.0", "4.0.3"));
             Assert.Null(find("4.1.0", "4.0.0"));
             Assert.Null(DeploymentScout.GetVIAssemblyPath(null));
+
+            // a second pass keeps the registry cache the first one saved, and it is read back as is
+            DeploymentScout.Init(DeploymentScout.InitMode.Normal);
+            DeploymentScout.Init(DeploymentScout.InitMode.NoRecheck);
+            Assert.Equal(Path.Combine(DeploymentScout.BaseDeploymentDir, "client4", "VI.dll"), find("4.0.0", "4.0.1"));
          }
       }
 

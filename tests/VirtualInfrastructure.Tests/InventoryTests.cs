@@ -235,6 +235,7 @@ namespace VirtualInfrastructure.Tests
             Assert.Equal("New Folder (1)", inv.ReserveUniqueNameForNewChild(vmFolder, typeof(Folder)));
             inv.DiscardLatestChildNameReservation();
             Assert.Equal("New Folder (1)", inv.ReserveUniqueNameForNewChild(vmFolder, typeof(Folder)));
+            Assert.Equal("New Cluster", inv.ReserveUniqueNameForNewChild(Mo<Folder>(s.Service, "group-h4"), typeof(ClusterComputeResource)));
          }
       }
    }

@@ -82,6 +82,8 @@ namespace VirtualInfrastructure.Tests
                Service gone = Assert.Single(group.DisconnectedServicesDuringLogin);
                Assert.Equal(new Uri(d.Url), gone.ConnectionInfo.Url);
                Assert.Contains(gone, group.DisconnectedServices);
+               // the per-server search before anything reads the uuid maps
+               Assert.NotNull(group.SearchServiceFor(linked));
                Assert.Same(linked, ServiceManager.ServiceByUuid(linked.ServiceInstanceContent.About.InstanceUuid));
 
                var told = new ManualResetEvent(false);
@@ -91,7 +93,6 @@ namespace VirtualInfrastructure.Tests
                };
                Assert.True(told.WaitOne(10000));
 
-               Assert.NotNull(group.SearchServiceFor(linked));
                var search = (Factory2)group.SearchService.Factory;
                var vms = search.NewObjectViewSetProvider<Vmomi.VirtualMachine>(linked.ServiceInstanceContent.RootFolder, typeof(Vmomi.VirtualMachine));
                Assert.NotEmpty(vms.GetObjectSet());

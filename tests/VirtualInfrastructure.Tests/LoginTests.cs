@@ -76,6 +76,11 @@ namespace VirtualInfrastructure.Tests
             instance.CurrentTime();
             session.Service.Logout();
             Assert.Equal(0, session.Server.LoggedInSessions);
+
+            // the same service logs in again
+            session.Service.Login(Session.NewLoginSpec(session.Server.Url, "admin", "secret"));
+            session.Service.ServiceInstance.CurrentTime();
+            Assert.Equal(1, session.Server.LoggedInSessions);
          }
       }
    }

@@ -152,6 +152,16 @@ namespace VirtualInfrastructure.Tests
             var lq = new BlockingCollection<string>();
             live.SubscribeForUpdates(a => lq.Add(a.Error != null ? a.Error.Message : Ids(a.ObjectSet)));
             Assert.Equal("vm-31", Delta(lq));
+            // the negated operators keep what their positive ones drop: template-linux, not app-02
+            var beginsWithApp = live.FilteringCriteria;
+            foreach (var negated in new[] { Tuple.Create(EvteTo.VimServices.Search.ComparisonOperator.DoesNotBeginWith, "APP"),
+                                            Tuple.Create(EvteTo.VimServices.Search.ComparisonOperator.DoesNotContain, "P-0"),
+                                            Tuple.Create(EvteTo.VimServices.Search.ComparisonOperator.DoesNotEndWith, "-02") }) {
+               live.FilteringCriteria = new ImmutableSet<FilterCriterion>(new[] { new FilterCriterion(
+                  VmomiSupport.MetaTypes.Vmomi.ManagedEntity.PropertyPath.Name, negated.Item1, negated.Item2) });
+               Assert.Equal("vm-33", Ids(live.GetObjectSet()));
+            }
+            live.FilteringCriteria = beginsWithApp;
             s.Server.Data.Remove("vm-31");
             while (Delta(lq) != "") { }
             Assert.Equal("", Ids(live.GetObjectSet()));

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using VirtualInfrastructure.Utils;
 using VmomiSupport;
-using VmomiSupport.Persistence;
 using Xunit;
 
 namespace VirtualInfrastructure.Tests
@@ -15,7 +14,7 @@ namespace VirtualInfrastructure.Tests
       {
          string folder = Path.Combine(Path.GetTempPath(), "prefs-" + Guid.NewGuid().ToString("N"));
          try {
-            var prefs = new UserPreferencesImpl(new NamedStringRepository(folder));
+            var prefs = ServiceManager.NewUserPreferences(new NamedStringRepository(folder));
             var changed = new List<string>();
             prefs.ChangeListeners += (sender, key) => changed.Add(key);
             prefs["width"] = 640;
@@ -24,7 +23,7 @@ namespace VirtualInfrastructure.Tests
             prefs["gone"] = null;
             Assert.Equal(new[] { "width", "title", "gone", "gone" }, changed.ToArray());
 
-            var again = new UserPreferencesImpl(new NamedStringRepository(folder));
+            var again = ServiceManager.NewUserPreferences(new NamedStringRepository(folder));
             Assert.Equal(640, again["width"]);
             Assert.Equal("Hosts & <Clusters>", again["title"]);
             Assert.Null(again["gone"]);

@@ -53,7 +53,10 @@ namespace VirtualInfrastructure.Tests
             var granted = new BlockingCollection<bool>();
             pm.AddHandler(vm, PowerOn, a => granted.Add(a.Granted));
             Assert.True(Next(granted));
-            session.Server.Data.Set("vm-30", "effectiveRole", new Arr("int", new object[] { -2 }));
+            // the server answers the role of the user's nearest permission: ReadOnly on the VM
+            session.Server.Data.Set("vm-30", "permission", new Arr("Permission", new object[] {
+               new DObj("Permission").With("entity", new Mor("VirtualMachine", "vm-30"), "principal", "admin",
+                  "group", false, "roleId", -2, "propagate", true) }));
             Assert.False(Next(granted));
             Assert.False(pm.IsPrivilegeGrantedOnEntity(vm, PowerOn));
          }
@@ -99,6 +102,17 @@ namespace VirtualInfrastructure.Tests
 
             session.Server.Data.Set("vm-30", "disabledMethod", Strings());
             Until(enabled, e => e);
+
+            // a method handler added once the entity's disabled methods are known starts from them
+            var vm31 = session.Service.ManagedObjects.GetObject<Vmomi.VirtualMachine>("vm-31");
+            var vm31Sets = new BlockingCollection<MethodName[]>();
+            session.Server.Data.Set("vm-31", "disabledMethod", Strings("CreateSnapshot_Task"));
+            pm.AddHandler(vm31, a => vm31Sets.Add(a.DisabledMethods.ToArray()));
+            Until(vm31Sets, set => set.Contains(Meta.VirtualMachine.CreateSnapshot));
+            var vm31Enabled = new BlockingCollection<bool>();
+            pm.AddHandler(vm31, Meta.VirtualMachine.CreateSnapshot, a => vm31Enabled.Add(a.Enabled));
+            Assert.False(Next(vm31Enabled));
+            Assert.False(pm.IsMethodEnabledOnEntity(vm31, Meta.VirtualMachine.CreateSnapshot));
          }
       }
 
@@ -115,6 +129,12 @@ namespace VirtualInfrastructure.Tests
             var vm33 = objects.GetObject<Vmomi.VirtualMachine>("vm-33");
             Assert.Throws<ArgumentNullException>(() => pm.CheckPrivilege(null, PowerOn));
             Assert.True(pm.CheckPrivilege(vm30, PowerOn));
+            // reader holds ReadOnly from the root folder down
+            VcService readerService = Session.NewService(session.Server.Url);
+            readerService.Login(Session.NewLoginSpec(session.Server.Url, "reader", "reader"));
+            var readerVm = readerService.ManagedObjects.GetObject<Vmomi.VirtualMachine>("vm-30");
+            Assert.False(readerService.PermissionsManager.CheckPrivilege(readerVm, PowerOn));
+            readerService.Logout();
             Assert.False(pm.CheckPrivilege(vm30, new PrivilegeId("No.Such")));
             Assert.True(pm.IsMethodEnabledOnEntity(vm30, Meta.VirtualMachine.CreateSnapshot));
             var vm31 = objects.GetObject<Vmomi.VirtualMachine>("vm-31");

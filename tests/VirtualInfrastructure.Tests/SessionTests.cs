@@ -96,7 +96,6 @@ namespace VirtualInfrastructure.Tests
       static bool DropAndRestore()
       {
          using (var session = new Session()) {
-            LoginMain.SetupMultiServiceGroup((VcServiceInternal)session.Service);   // as StartLogin does
             var events = Events(session.Service);
             Vmomi.ServiceInstance si = session.Service.ServiceInstance;
             session.Service.UpdatesManager.Enabled = false;   // only the test's calls meet the refusals

@@ -358,8 +358,11 @@ namespace VirtualInfrastructure.ObjectSetProvider
 
       private void OnContainerViewCreated(MethodInvocation mi)
       {
-         // On error the creating flag stays set, so later subscriptions wait and never retry.
-         if (mi.Error != null) return;
+         if (mi.Error != null)
+         {
+            _creatingContainerView = false;
+            return;
+         }
          OnContainerViewCreated(mi.ReturnValue as ContainerView);
       }
 

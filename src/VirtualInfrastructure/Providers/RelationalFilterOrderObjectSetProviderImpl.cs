@@ -143,12 +143,13 @@ namespace VirtualInfrastructure.Providers
             case Comp.EndsWith:
                return (prop.Val.ToString().EndsWith(filterCriterion.Value.ToString(), StringComparison.OrdinalIgnoreCase));
             case Comp.Contains:
-            // The negated operators share the Contains test here, so for example DoesNotContain
-            // "ab" on "xaby" returns true, just as Contains does.
-            case Comp.DoesNotBeginWith:
-            case Comp.DoesNotContain:
-            case Comp.DoesNotEndWith:
                return (prop.Val.ToString().IndexOf(filterCriterion.Value.ToString(), StringComparison.OrdinalIgnoreCase) >= 0);
+            case Comp.DoesNotBeginWith:
+               return (!prop.Val.ToString().StartsWith(filterCriterion.Value.ToString(), StringComparison.OrdinalIgnoreCase));
+            case Comp.DoesNotContain:
+               return (prop.Val.ToString().IndexOf(filterCriterion.Value.ToString(), StringComparison.OrdinalIgnoreCase) < 0);
+            case Comp.DoesNotEndWith:
+               return (!prop.Val.ToString().EndsWith(filterCriterion.Value.ToString(), StringComparison.OrdinalIgnoreCase));
             // Eq and Is use object equality, so the value's type must match the criterion's; the
             // integer 5 does not equal the string "5".
             case Comp.Eq:

@@ -356,12 +356,14 @@ namespace VirtualInfrastructure.Utils {
                         _toAdd.Add(fileInfo);
                      } else {
                         //problem if existing was not invalid, cache should not have save invalid entries
+                        // The file found on disk is inspected again: the cached name can differ in
+                        // case (Mono's registry keeps key names in lower case).
                         if (!existing.FileInfoMatches(fileInfo)) {
                            //need to recreate
-                           _toAdd.Add(new FileInfo(Path.Combine(basedir, existing.RelativePath)));
+                           _toAdd.Add(fileInfo);
                         } else if (!existing.IsValid) {
                            //this one is not an assembly or has no attributes
-                           _toAdd.Add(new FileInfo(Path.Combine(basedir, existing.RelativePath)));
+                           _toAdd.Add(fileInfo);
                         } else {
                            //no changes needed to this one
                            _upToDate.Add(existing);
@@ -485,9 +487,9 @@ namespace VirtualInfrastructure.Utils {
 
          string RegKeyName {
             get {
-               // Backslashes are replaced because a backslash in a registry subkey name would
-               // create nested keys. FromRegistryKey reverses this.
-               return RelativePath.Replace('\\', '|');
+               // The directory separator (a backslash on Windows) is replaced because it would
+               // create nested keys in a registry subkey name. FromRegistryKey reverses this.
+               return RelativePath.Replace(Path.DirectorySeparatorChar, '|');
             }
          }
 
@@ -505,7 +507,7 @@ namespace VirtualInfrastructure.Utils {
                if (key == null) {
                   return null;
                }
-               return new UnitMetadata(subKeyName.Replace('|', '\\'), ReadRegLongSafe(key, "Size"), DateTime.FromBinary(ReadRegLongSafe(key, "WriteTimeUTC")), ReadRegVersionSafe(key, CLIENT_VERSION_ATTRIBUTE), ReadRegVersionSafe(key, PATCH_VERSION_ATTRIBUTE), ReadRegVersionSafe(key, VIM_VERSION_ATTRIBUTE));
+               return new UnitMetadata(subKeyName.Replace('|', Path.DirectorySeparatorChar), ReadRegLongSafe(key, "Size"), DateTime.FromBinary(ReadRegLongSafe(key, "WriteTimeUTC")), ReadRegVersionSafe(key, CLIENT_VERSION_ATTRIBUTE), ReadRegVersionSafe(key, PATCH_VERSION_ATTRIBUTE), ReadRegVersionSafe(key, VIM_VERSION_ATTRIBUTE));
             }
          }
 

@@ -400,6 +400,11 @@ namespace VmomiSupport.Permissions
                info = new MethodInvocabilityUpdateInfo();
                info.Entity = entity;
                info.Method = method;
+               EntityDisabilityUpdateInfo disablingInfo = mDisabledMethods[entity];
+               if (disablingInfo != null && disablingInfo.DisabledMethods != null)
+               {
+                  info.Enabled = !disablingInfo.DisabledMethods.Contains(method);
+               }
                lock (mEntityMethodPerms.SyncRoot) {
                   mEntityMethodPerms[key] = info; 
                }

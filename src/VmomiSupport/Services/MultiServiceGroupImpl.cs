@@ -63,6 +63,8 @@ namespace VmomiSupport.Services {
             return null;
          }
          var serviceUuid = service.ServiceInstanceContent.About.InstanceUuid;
+         // Reading ServicesByUuid first brings the uuid maps up to date with the participants.
+         _ = ServicesByUuid;
          // The main search service answers for the startup service's uuid. Any other uuid is
          // looked up in the per-service map. A map entry can hold null when login spec creation
          // failed. Because the add path only creates an entry when the key is missing, that null
