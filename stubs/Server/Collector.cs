@@ -482,8 +482,8 @@ namespace StandInServer
          DateTime end = maxWaitSecs == null ? DateTime.MaxValue : DateTime.UtcNow.AddSeconds(maxWaitSecs.Value);
          while (true)
          {
-            if (!c.S.LoggedIn) throw NotAuthenticated();
-            if (_stopped || cs.Waiter != me) throw new Fault("RequestCanceled", "The request was canceled.");
+            // a wait still pending when its session ends is canceled with it
+            if (_stopped || cs.Waiter != me || !c.S.LoggedIn) throw new Fault("RequestCanceled", "The request was canceled.");
             var updates = cs.Filters.Values.Select(f => Diff(f, c.S)).Where(u => u != null).Select(u => (object)u).ToList();
             if (updates.Count > 0)
             {

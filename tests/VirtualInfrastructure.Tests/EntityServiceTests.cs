@@ -34,7 +34,8 @@ namespace VirtualInfrastructure.Tests
             var changed = new BlockingCollection<string[]>();
             tags.ChangeListeners += (s, a, c) => { added.Add(Ids(a)); changed.Add(Ids(c)); };
             var vm = Get<Vmomi.VirtualMachine>(session, "vm-30");
-            session.Service.Inventory.GetNode(vm);
+            // the node is held as a client holds what it shows: the secondary cache keeps it weakly
+            var node = session.Service.Inventory.GetNode(vm);
             Until(added, ids => ids.Contains("vm-30"));
             Assert.Equal(new[] { "Production", "Web" }, TagKeys(tags.TagsFor(vm)));
             Assert.Contains(vm, tags.EntitiesWithTag("production"));
@@ -47,6 +48,7 @@ namespace VirtualInfrastructure.Tests
             session.Server.Data.Set("vm-30", "tag", new Arr("Tag"));
             Until(changed, ids => ids.Contains("vm-30"));
             Assert.Null(tags.TagsFor(vm));
+            GC.KeepAlive(node);
          }
       }
 

@@ -130,7 +130,8 @@ namespace VirtualInfrastructure.Tests
             Load(inv);
             var got = new BlockingCollection<string>();
             VirtualMachine vm30 = Mo<VirtualMachine>(s.Service, "vm-30");
-            inv.GetNodes(new ManagedObject[] { inv.RootFolder, vm30 }, ns => got.Add(string.Join(",", ns.Select(n => n.Name))));
+            InventoryTreeNode[] held = null;   // the secondary cache keeps nodes weakly
+            inv.GetNodes(new ManagedObject[] { inv.RootFolder, vm30 }, ns => { held = ns; got.Add(string.Join(",", ns.Select(n => n.Name))); });
             Assert.True(got.TryTake(out string names, 10000), "no callback for an uncached entity");
             Assert.Equal("Datacenters,web-01", names);
             // now held by the secondary cache: the request is complete at once
@@ -150,6 +151,7 @@ namespace VirtualInfrastructure.Tests
             Assert.True(got.TryTake(out names, 10000), "no change for a node fetched on demand");
             Assert.Equal("web-02", names);
             GC.KeepAlive(node30);
+            GC.KeepAlive(held);
          }
       }
 

@@ -50,6 +50,7 @@ namespace VirtualInfrastructure.Tests
             LoadInventory(session);
             PermissionsManager pm = session.Service.PermissionsManager;
             var vm = session.Service.ManagedObjects.GetObject<Vmomi.VirtualMachine>("vm-30");
+            var node = session.Service.Inventory.GetNode(vm);   // held, as a client holds what it shows
             var granted = new BlockingCollection<bool>();
             pm.AddHandler(vm, PowerOn, a => granted.Add(a.Granted));
             Assert.True(Next(granted));
@@ -59,6 +60,7 @@ namespace VirtualInfrastructure.Tests
                   "group", false, "roleId", -2, "propagate", true) }));
             Assert.False(Next(granted));
             Assert.False(pm.IsPrivilegeGrantedOnEntity(vm, PowerOn));
+            GC.KeepAlive(node);
          }
       }
 
@@ -89,6 +91,9 @@ namespace VirtualInfrastructure.Tests
             LoadInventory(session);
             var pm = (PermissionsManager2)session.Service.PermissionsManager;
             var vm = session.Service.ManagedObjects.GetObject<Vmomi.VirtualMachine>("vm-30");
+            var vm31 = session.Service.ManagedObjects.GetObject<Vmomi.VirtualMachine>("vm-31");
+            // held, as a client holds what it shows: the inventory keeps them weakly
+            var nodes = session.Service.Inventory.GetNodes(new ManagedObject[] { vm, vm31 });
             var enabled = new BlockingCollection<bool>();
             var disabledSets = new BlockingCollection<MethodName[]>();
             pm.AddHandler(vm, Meta.VirtualMachine.CreateSnapshot, a => enabled.Add(a.Enabled));
@@ -104,7 +109,6 @@ namespace VirtualInfrastructure.Tests
             Until(enabled, e => e);
 
             // a method handler added once the entity's disabled methods are known starts from them
-            var vm31 = session.Service.ManagedObjects.GetObject<Vmomi.VirtualMachine>("vm-31");
             var vm31Sets = new BlockingCollection<MethodName[]>();
             session.Server.Data.Set("vm-31", "disabledMethod", Strings("CreateSnapshot_Task"));
             pm.AddHandler(vm31, a => vm31Sets.Add(a.DisabledMethods.ToArray()));
@@ -113,6 +117,7 @@ namespace VirtualInfrastructure.Tests
             pm.AddHandler(vm31, Meta.VirtualMachine.CreateSnapshot, a => vm31Enabled.Add(a.Enabled));
             Assert.False(Next(vm31Enabled));
             Assert.False(pm.IsMethodEnabledOnEntity(vm31, Meta.VirtualMachine.CreateSnapshot));
+            GC.KeepAlive(nodes);
          }
       }
 

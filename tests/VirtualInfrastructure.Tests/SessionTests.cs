@@ -86,11 +86,7 @@ namespace VirtualInfrastructure.Tests
       [Fact]
       public void DroppedAndRestoredConnection()
       {
-         // A refused call that races the physical ping can count as a broken connection instead
-         // (the transport's own rule); the scenario is then run again on a new session.
-         for (int attempt = 1; !DropAndRestore(); attempt++) {
-            Assert.True(attempt < 3, "the connection broke instead of dropping, three times");
-         }
+         Assert.True(DropAndRestore(), "the connection broke instead of dropping");
       }
 
       static bool DropAndRestore()
@@ -99,6 +95,13 @@ namespace VirtualInfrastructure.Tests
             var events = Events(session.Service);
             Vmomi.ServiceInstance si = session.Service.ServiceInstance;
             session.Service.UpdatesManager.Enabled = false;   // only the test's calls meet the refusals
+            // and the wait it cancels is answered, and idle connections closed, before the server
+            // goes: a call cut off midway, or sent on a connection the server closed, would count
+            // as a broken connection
+            object pending = typeof(SoapServiceWrapper).GetField("_pendingInvokes", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Wrapper(session.Service));
+            for (int i = 0; i < 500 && (int)pending.GetType().GetProperty("Count").GetValue(pending) > 0; i++) System.Threading.Thread.Sleep(10);
+            object group = typeof(SoapServiceWrapper).GetField("_connectionGroupName", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Wrapper(session.Service));
+            System.Net.ServicePointManager.FindServicePoint(new Uri(session.Server.Url)).CloseConnectionGroup((string)group);
             session.Server.Offline = true;
             // refused calls make the transport ping the server (GET .../vimService?wsdl): it fails too
             Func<ServiceEventType, bool> until = type => {

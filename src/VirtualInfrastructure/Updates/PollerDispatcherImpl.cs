@@ -26,6 +26,10 @@ namespace VirtualInfrastructure.Updates
       /// Longest time an update for a not yet registered filter waits for its creation to finish.
       /// </summary>
       private const int PENDING_CREATION_WAIT_MS = 60 * 1000;
+      /// <summary>
+      /// Longest time turning the updates off waits for the cancel of the pending wait to end.
+      /// </summary>
+      private const int STOP_WAIT_MS = 5000;
 
       private readonly ServiceInternal mService;
       private readonly object mLock = new object();
@@ -40,6 +44,7 @@ namespace VirtualInfrastructure.Updates
       private bool mConnectionDropped;
       private bool mPolling;
       private bool mWaiting;
+      private int mCancelsPending;
       private string mVersion = "";
       private int mMaxWaitForUpdatesSecs = ManagerImpl.DEFAULT_WFU_TIMEOUT;
 
@@ -87,6 +92,19 @@ namespace VirtualInfrastructure.Updates
             {
                mEnabled = value;
                UpdatePollingState();
+               // Turning the updates off lets the cancel of the pending wait end first, so that it
+               // does not reach the server after what the caller does next, such as a logout. With
+               // the connection dropped it is not waited for.
+               DateTime deadline = DateTime.UtcNow.AddMilliseconds(STOP_WAIT_MS);
+               while (!value && mCancelsPending > 0 && !mConnectionDropped)
+               {
+                  TimeSpan left = deadline - DateTime.UtcNow;
+                  if (left <= TimeSpan.Zero)
+                  {
+                     break;
+                  }
+                  Monitor.Wait(mLock, left);
+               }
             }
          }
       }
@@ -294,10 +312,19 @@ namespace VirtualInfrastructure.Updates
             // Ends the pending wait so the loop sees that it must stop.
             try
             {
-               mPropertyCollector.CancelWaitForUpdates(mi => { });
+               mCancelsPending++;
+               mPropertyCollector.CancelWaitForUpdates(mi =>
+               {
+                  lock (mLock)
+                  {
+                     mCancelsPending--;
+                     Monitor.PulseAll(mLock);
+                  }
+               });
             }
             catch (Exception e)
             {
+               mCancelsPending--;
                Log.Trace("CancelWaitForUpdates failed, ignoring.", e);
             }
          }
