@@ -95,15 +95,9 @@ namespace VirtualInfrastructure.Updates
                // Turning the updates off lets the cancel of the pending wait end first, so that it
                // does not reach the server after what the caller does next, such as a logout. With
                // the connection dropped it is not waited for.
-               DateTime deadline = DateTime.UtcNow.AddMilliseconds(STOP_WAIT_MS);
-               while (!value && mCancelsPending > 0 && !mConnectionDropped)
+               if (!value)
                {
-                  TimeSpan left = deadline - DateTime.UtcNow;
-                  if (left <= TimeSpan.Zero)
-                  {
-                     break;
-                  }
-                  Monitor.Wait(mLock, left);
+                  WaitUntil(() => mCancelsPending == 0 || mConnectionDropped, STOP_WAIT_MS);
                }
             }
          }
@@ -442,6 +436,23 @@ namespace VirtualInfrastructure.Updates
          }
       }
 
+      /// <summary>
+      /// Called under mLock: waits, woken by PulseAll, until the condition holds or the time is up.
+      /// </summary>
+      private void WaitUntil(Func<bool> condition, int timeoutMs)
+      {
+         DateTime deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+         while (!condition())
+         {
+            TimeSpan left = deadline - DateTime.UtcNow;
+            if (left <= TimeSpan.Zero)
+            {
+               return;
+            }
+            Monitor.Wait(mLock, left);
+         }
+      }
+
       private bool IsRegistered(PropertyCollector.Filter filter)
       {
          foreach (NotificationInfo ni in mNotificationQueue)
@@ -467,25 +478,21 @@ namespace VirtualInfrastructure.Updates
          {
             // The server may report a new filter before its CreateFilter call has returned here;
             // such updates wait for the creation instead of being dropped.
-            DateTime deadline = DateTime.UtcNow.AddMilliseconds(PENDING_CREATION_WAIT_MS);
-            while (mPendingCreations.Count > 0)
+            WaitUntil(() =>
             {
-               bool unknown = false;
+               if (mPendingCreations.Count == 0)
+               {
+                  return true;
+               }
                foreach (PropertyCollector.FilterUpdate fu in filterSet)
                {
                   if (!IsRegistered(fu.Filter))
                   {
-                     unknown = true;
-                     break;
+                     return false;
                   }
                }
-               TimeSpan left = deadline - DateTime.UtcNow;
-               if (!unknown || left <= TimeSpan.Zero)
-               {
-                  break;
-               }
-               Monitor.Wait(mLock, left);
-            }
+               return true;
+            }, PENDING_CREATION_WAIT_MS);
 
             // mNotificationQueue is kept sorted by priority.
             foreach (NotificationInfo ni in mNotificationQueue)
