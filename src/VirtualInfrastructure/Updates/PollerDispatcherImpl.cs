@@ -384,9 +384,11 @@ namespace VirtualInfrastructure.Updates
                }
             }
 
+            bool enabled;
             lock (mLock)
             {
                mWaiting = false;
+               enabled = mEnabled;
                if (error == null && updateSet != null && pc == mPropertyCollector)
                {
                   mVersion = updateSet.Version;
@@ -395,7 +397,8 @@ namespace VirtualInfrastructure.Updates
 
             if (error == null)
             {
-               if (updateSet != null)
+               // An update set that comes back after the updates were turned off is not handed on.
+               if (updateSet != null && enabled)
                {
                   Dispatch(updateSet);
                }
