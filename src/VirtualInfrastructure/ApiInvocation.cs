@@ -67,7 +67,7 @@ namespace VirtualInfrastructure
         // delivered before.
         if (value && _complete && !_notified)
         {
-          InvokeCallback();
+          PostToWindowsThread();
         }
       }
     }
