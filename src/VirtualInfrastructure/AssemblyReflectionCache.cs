@@ -30,6 +30,7 @@ namespace VirtualInfrastructure
 
       private static readonly ManualResetEvent _assemblyReflectionCacheReady = new ManualResetEvent(false);
       private static volatile int _initCount = 0;
+      private static readonly object _initCountLock = new object();
 
       internal static void WaitTillReady()
       {
@@ -76,10 +77,13 @@ namespace VirtualInfrastructure
          }
 
          // The pending count is raised and the ready event reset before the thread starts, so
-         // waiters cannot pass until this load ends. The count and reset sit outside the lock that
-         // guards the decrement and Set.
-         _initCount++;
-         _assemblyReflectionCacheReady.Reset();
+         // waiters cannot pass until this load ends. The count and reset share a lock with the
+         // decrement and Set.
+         lock (_initCountLock)
+         {
+            _initCount++;
+            _assemblyReflectionCacheReady.Reset();
+         }
 
          Thread th = new Thread(new ParameterizedThreadStart(PopulateCacheImpl));
          th.Name = "ARC_Populate";
@@ -102,11 +106,6 @@ namespace VirtualInfrastructure
                TypeTransform.LoadTypespace(assembly);
                prof.StopAndStart("TypeTransform.LoadTypespace");
                Reflector.AddDefinition(assembly);
-               --_initCount;
-               if (_initCount == 0)
-               {
-                  _assemblyReflectionCacheReady.Set();
-               }
                prof.StopTiming("Reflector.AddDefaultDefinition");
             }
          }
@@ -119,6 +118,17 @@ namespace VirtualInfrastructure
             Log.Trace(ex);
             Diagnostics.Unknown.Assert(false, "Error in AssemblyReflectionCache.PopulateDefaultAssembly("
                + DefaultAssembly.FullName + ") see log");
+         }
+         finally
+         {
+            lock (_initCountLock)
+            {
+               --_initCount;
+               if (_initCount == 0)
+               {
+                  _assemblyReflectionCacheReady.Set();
+               }
+            }
          }
       }
    }
