@@ -53,6 +53,7 @@ namespace VirtualInfrastructure.Exceptions
       }
     }
 
+   [Serializable]
    public class ServerNotFoundError : VIException
    {
       public override string Title 
