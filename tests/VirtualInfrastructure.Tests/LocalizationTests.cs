@@ -29,5 +29,19 @@ namespace VirtualInfrastructure.Tests
          Assert.DoesNotContain("vc01.lab", message);
          Assert.NotEqual(ExceptionLocalizer.ToRequestFailedString(web), message);
       }
+
+      [Fact]
+      public void CatalogFileLoadsPastAValueOfOneQuote()
+      {
+         string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".vmsg");
+         System.IO.File.WriteAllLines(file, new[] { "signature = sIgNaTuRe", "quote = \"", "padded = \" a \"" });
+         try {
+            var catalog = CatalogFileParser.LoadFile(file);
+            Assert.Equal("\"", catalog["quote"].Value);
+            Assert.Equal(" a ", catalog["padded"].Value);
+         } finally {
+            System.IO.File.Delete(file);
+         }
+      }
    }
 }

@@ -98,7 +98,7 @@ namespace VirtualInfrastructure.Localization
 
          // Strips one pair of surrounding double quotes so values can keep leading or trailing
          // spaces.
-         if (value.StartsWith('\"' + "")
+         if (value.Length >= 2 && value.StartsWith('\"' + "")
             && value.EndsWith('\"' + ""))
          {
             value = value.Substring(1, value.Length - 2);
