@@ -174,7 +174,15 @@ namespace VirtualInfrastructure.Localization
          catch (Exception e)
          {
             Log.Trace(e);
+            SignalReady();
          }
+      }
+
+      private void SignalReady()
+      {
+         ManualResetEvent managerReady = Interlocked.Exchange(ref _managerReady, null);
+         if (managerReady != null)
+            managerReady.Set();
       }
       
       /// <returns> true if catalogs were found </returns>
@@ -242,11 +250,7 @@ namespace VirtualInfrastructure.Localization
          if (catalogsToLoad.Count == 0)
          {
             // Done
-            if (_managerReady != null)
-            {
-               _managerReady.Set();
-               _managerReady = null;
-            }
+            SignalReady();
          
             return false;
          }
@@ -268,11 +272,7 @@ namespace VirtualInfrastructure.Localization
             }
 
             // Done
-            if (_managerReady != null)
-            {
-               _managerReady.Set();
-               _managerReady = null;
-            }
+            SignalReady();
          }, null);
 
          return true;
@@ -344,6 +344,7 @@ namespace VirtualInfrastructure.Localization
          catch (Exception e)
          {
             Log.Trace(e);
+            SignalReady();
          }
       }
 
