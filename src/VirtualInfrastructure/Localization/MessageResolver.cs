@@ -19,7 +19,7 @@ namespace VirtualInfrastructure.Localization
          get { return _dict; }
          // Locks the old map, so callers locking the new map are not excluded while the reference
          // is swapped.
-         set { lock (_dict) { _dict = value; } }
+         set { if (_dict == null) { _dict = value; } else { lock (_dict) { _dict = value; } } }
       }
       private const string DEFALUT_SEPARATOR=",";
       public MessageResolver(Utils.SyncMap<string, CatalogEntry> dict)
