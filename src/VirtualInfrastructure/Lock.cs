@@ -17,7 +17,15 @@ namespace VirtualInfrastructure
          mCustomAction = action;
 
          Monitor.Enter(mObjToLock);
-         action(WhereAt.Enter);
+         try
+         {
+            action(WhereAt.Enter);
+         }
+         catch
+         {
+            Monitor.Exit(mObjToLock);
+            throw;
+         }
       }
 
       public void Dispose()
