@@ -50,8 +50,8 @@ namespace VirtualInfrastructure
       private void Worker_DoWork(object sender, DoWorkEventArgs e)
       {
          try {
-           // Any exception other than the one caught here ends up in RunWorkerCompleted as e.Error
-           // instead of being thrown on the UI thread.
+           // Any exception ends up in RunWorkerCompleted as e.Error instead of being thrown on the
+           // UI thread.
            _main.Process(_worker, e);
          } catch ( SSLSecurityException ) {
            // Don't crash the application in the face of an
@@ -60,6 +60,7 @@ namespace VirtualInfrastructure
            // an exception, and will display it.
            // Leave the login text box blank, so the user can
            // enter in a different address!
+           throw;
          }
       }
       private void Worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
