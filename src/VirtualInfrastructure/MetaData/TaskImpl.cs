@@ -81,9 +81,10 @@ namespace VirtualInfrastructure.MetaData
 
       public Vmomi.ElementDescription GetTaskMetaData( string taskMethodName )
       {
-         if ( Descriptions.ContainsKey( taskMethodName ) )
+         Dictionary<string, Vmomi.ElementDescription> descriptions = Descriptions;
+         if ( descriptions != null && descriptions.ContainsKey( taskMethodName ) )
          {
-            return Descriptions[taskMethodName];
+            return descriptions[taskMethodName];
          }
          else
          {
