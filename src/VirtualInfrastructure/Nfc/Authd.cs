@@ -117,13 +117,14 @@ namespace VirtualInfrastructure.Nfc
       }
 
       /// <summary>
-      /// Uses only the first resolved IPv4 address. Returns null if the name resolves to nothing.
+      /// Uses only the first resolved IPv4 address. Returns null if the name resolves to no IPv4 address.
       /// </summary>
       static Stream ConnectToHost(string host, int port)
       {
          Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
          IPHostEntry hostEntry = Dns.GetHostEntry(host);
-         IPAddress[] addresses = hostEntry.AddressList;
+         IPAddress[] addresses = Array.FindAll(hostEntry.AddressList,
+                                               a => a.AddressFamily == AddressFamily.InterNetwork);
          if (addresses.Length == 0)
          {
             return null;
