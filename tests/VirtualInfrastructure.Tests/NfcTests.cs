@@ -156,7 +156,7 @@ namespace VirtualInfrastructure.Tests
          msg.ReadFileData(s);
          Assert.Equal(new byte[] { 1, 2, 3 }, msg.Data);
 
-         // A wrong magic, a length over 256 KiB and a cut header are protocol errors.
+         // A wrong magic, a length over 256 KiB, a cut header and a cut payload are protocol errors.
          Func<byte[], Exception> read = bytes => Record.Exception(() => {
             var r = new MemoryStream(bytes);
             var m = new NfcMsg();
@@ -170,6 +170,7 @@ namespace VirtualInfrastructure.Tests
          Assert.IsType<NfcFormatException>(read(badMagic));
          Assert.IsType<NfcFormatException>(read(tooLong));
          Assert.IsType<NfcFormatException>(read(data.Take(263).ToArray()));
+         Assert.IsType<NfcFormatException>(read(data.Take(264 + 8 + 1).ToArray()));
       }
 
       [Fact]

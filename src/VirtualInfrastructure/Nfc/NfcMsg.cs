@@ -200,7 +200,10 @@ namespace VirtualInfrastructure.Nfc
       public void ReadFileData(Stream s)
       {
          mBuf2 = new Byte[8];
-         ReadByteBuffer(s, mBuf2, mBuf2.Length);
+         if (ReadByteBuffer(s, mBuf2, mBuf2.Length) != true)
+         {
+            throw new NfcFormatException("Unexpected end of stream");
+         }
 
          UInt32 magic = GetHdrMagic();
          if (magic != NfcDefs.FILE_DATA_HDR_MAGIC)
@@ -215,7 +218,10 @@ namespace VirtualInfrastructure.Nfc
          }
 
          mData = new Byte[len];
-         ReadByteBuffer(s, mData, len);
+         if (ReadByteBuffer(s, mData, len) != true)
+         {
+            throw new NfcFormatException("Unexpected end of stream");
+         }
       }
 
       /// <summary>
