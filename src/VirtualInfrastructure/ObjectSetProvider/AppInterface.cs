@@ -135,9 +135,13 @@ namespace VirtualInfrastructure.Providers
 
         private void OnContainerViewRetrieved(MethodInvocation mi)
         {
-            // A failed creation is silently dropped here and no provider is created.
+            // A failed creation creates no provider; clearing the flag lets a later Startup try
+            // again.
             if (mi.Error != null)
+            {
+                _creatingContainerView = false;
                 return;
+            }
 
             OnContainerViewRetrieved(mi.ReturnValue as Vmomi.View.ContainerView);
         }
@@ -268,7 +272,8 @@ namespace VirtualInfrastructure.Providers
         }
 
         /// <summary>
-        /// Releases the view backing the relational provider. The provider field itself is kept.
+        /// Releases the view backing the relational provider and drops the provider, so the next
+        /// Startup creates a new one.
         /// </summary>
         protected override void Cleanup()
         {
@@ -277,6 +282,7 @@ namespace VirtualInfrastructure.Providers
                 _relationalProvider.UnsubscribeFromUpdates(OnDataRetrieved);
                 Vmomi.View.ContainerView containerView = (Vmomi.View.ContainerView) _relationalProvider.Container;
                 DestroyContainerView(ref containerView);
+                _relationalProvider = null;
             }
         }
     }
