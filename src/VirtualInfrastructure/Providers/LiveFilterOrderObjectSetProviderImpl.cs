@@ -206,7 +206,12 @@ namespace VirtualInfrastructure.Providers {
 
             VirtualInfrastructure.Utils.Set<VirtualInfrastructure.PropertyPath> existingPropsToRetrieve = new VirtualInfrastructure.Utils.Set<VirtualInfrastructure.PropertyPath>(ObjectViewProvider.PropertiesToRetrieve.Count);
             VirtualInfrastructure.Utils.Collections.CollectionUtils.Copy(ObjectViewProvider.PropertiesToRetrieve, existingPropsToRetrieve);
-            VirtualInfrastructure.Utils.Collections.CollectionUtils.Remove(existingPropsToRetrieve, _requestedPropertiesToRetrieve);
+            VirtualInfrastructure.Utils.Set<VirtualInfrastructure.PropertyPath> filteredProperties = GetFilteredProperties(FilteringCriteria);
+            foreach (VirtualInfrastructure.PropertyPath prop in _requestedPropertiesToRetrieve)
+            {
+                if (!filteredProperties.Contains(prop) && !OrderingCriteria.ApplicableProperties.Contains(prop))
+                    existingPropsToRetrieve.Remove(prop);
+            }
 
             ICollection<VirtualInfrastructure.PropertyPath> newSet = VirtualInfrastructure.Utils.Collections.CollectionUtils.Combine(existingPropsToRetrieve, props);
             ObjectViewProvider.PropertiesToRetrieve = new VirtualInfrastructure.Utils.ImmutableSet<VirtualInfrastructure.PropertyPath>(newSet);
