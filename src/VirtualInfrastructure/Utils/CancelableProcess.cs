@@ -58,8 +58,7 @@ namespace VirtualInfrastructure.Utils {
          // A running predecessor is asked to stop, and the new process starts from its completion
          // callback, so at most one of them runs at a time. This replaces any Completed delegate
          // already set.
-         if (null != predecessor && !predecessor.Finished) {
-            predecessor.Completed = newProcess.Run;
+         if (null != predecessor && predecessor.DeferUntilFinished(newProcess.Run)) {
             predecessor.Cancel();
          }
          else {
@@ -172,14 +171,29 @@ namespace VirtualInfrastructure.Utils {
       protected void OnCompletion() {
          // Guards against running more than once: cleanup and the callback run only the first
          // time, even if the completion and cancel paths both reach here.
-         if (!_finished) {
+         bool first;
+         lock (_sync) {
+            first = !_finished;
             _finished = true;
+         }
+         if (first) {
             DoCleanup();
             if (null != Completed) {
                Completed();
                // Cleared after the call so the callback can never run twice.
                Completed = null; // discard it
             }
+         }
+      }
+      //---------------------------------------------------------------------
+      // Sets the completion delegate if not yet finished; returns false otherwise.
+      private bool DeferUntilFinished(SimpleDelegate next) {
+         lock (_sync) {
+            if (_finished) {
+               return false;
+            }
+            Completed = next;
+            return true;
          }
       }
       #endregion // Protected Methods
@@ -189,6 +203,7 @@ namespace VirtualInfrastructure.Utils {
       // Data
       bool _cancelled;
       bool _finished;
+      readonly object _sync = new object();
       #endregion // Data
    }
 }
