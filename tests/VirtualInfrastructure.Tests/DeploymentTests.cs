@@ -205,6 +205,16 @@ namespace VirtualInfrastructure.Tests
       }
 
       [Fact]
+      public void HigherPatchOfTheSameClientVersionComesFirst()
+      {
+         var patch1 = new ClientsXml { ExpectedClientVersion = "4.0.0", ClientPatchVersion = "4.0.1" };
+         var patch2 = new ClientsXml { ExpectedClientVersion = "4.0.0", ClientPatchVersion = "4.0.2" };
+         Assert.Equal(1, ClientDllScanner.CompareClientXml(patch2, patch1));
+         Assert.Equal(-1, ClientDllScanner.CompareClientXml(patch1, patch2));
+         Assert.Equal(0, ClientDllScanner.CompareClientXml(patch1, new ClientsXml { ExpectedClientVersion = "4.0.0", ClientPatchVersion = "4.0.1" }));
+      }
+
+      [Fact]
       public void UpgradeUrlNeedsParsedXml()
       {
          Assert.Throws<InvalidOperationException>(() => new ClientsXml("vc.example", "http", 1).UpgradeUrl);

@@ -21,8 +21,8 @@ namespace VirtualInfrastructure.Utils
         private const string PATCH_VERSION_ATTRIBUTE = "ServerSpecificPatchVersion";
         
         // needed becuase we call this method repeatedly.
-        // note that we provide no synchronized access to this dictionary but that
-        // is since two different threads will always access two different keys.
+        // note that every access to this dictionary is synchronized by locking on
+        // the dictionary itself.
         private static Dictionary<string, string> _clientDllPathMap;
         private const string CLIENT_NAME = "VIClient.dll";
 
@@ -51,8 +51,10 @@ namespace VirtualInfrastructure.Utils
             string expectedClientVersion = clientXml.ExpectedClientVersion + clientXml.ExpectedClientPatchVersion;
             // The cache key joins the client version string and the patch version's text, so each
             // version pair is scanned only once per process.
-            if (_clientDllPathMap.ContainsKey(expectedClientVersion)) {
-                return _clientDllPathMap[expectedClientVersion];
+            lock (_clientDllPathMap) {
+                if (_clientDllPathMap.ContainsKey(expectedClientVersion)) {
+                    return _clientDllPathMap[expectedClientVersion];
+                }
             }
 
             string clientName = CLIENT_NAME;
@@ -91,7 +93,7 @@ namespace VirtualInfrastructure.Utils
             // Only cache results, never for empty strings so the next time the startup dll
             // can be newly acquired.
             if (!String.IsNullOrEmpty(matchFilePath))
-                _clientDllPathMap[expectedClientVersion] = matchFilePath;
+                lock (_clientDllPathMap) _clientDllPathMap[expectedClientVersion] = matchFilePath;
             return matchFilePath;
         }
 
@@ -164,15 +166,15 @@ namespace VirtualInfrastructure.Utils
         public static int CompareClientXml(ClientsXml clientXml1, ClientsXml clientXml2) {
             if (clientXml1 != null && clientXml2 != null)
             {
-                if (clientXml1.ExpectedClientVersion.CompareTo(clientXml2.ExpectedClientVersion) == 0 ||
+                if (clientXml1.ExpectedClientVersion.CompareTo(clientXml2.ExpectedClientVersion) == 0 &&
                     (clientXml1.ExpectedClientVersion.Equals(clientXml2.ExpectedClientVersion)
-                    && clientXml1.ExpectedClientPatchVersion.CompareTo(clientXml2.ExpectedClientPatchVersion) == 0)) {
+                    && Comparer.Default.Compare(clientXml1.ExpectedClientPatchVersion, clientXml2.ExpectedClientPatchVersion) == 0)) {
 
                     return 0;
                 }
                 if (clientXml1.ExpectedClientVersion.CompareTo(clientXml2.ExpectedClientVersion) > 0 ||
                     (clientXml1.ExpectedClientVersion.Equals(clientXml2.ExpectedClientVersion)
-                    && clientXml1.ExpectedClientPatchVersion.CompareTo(clientXml2.ExpectedClientPatchVersion) > 0))
+                    && Comparer.Default.Compare(clientXml1.ExpectedClientPatchVersion, clientXml2.ExpectedClientPatchVersion) > 0))
                 {
 
                     return 1;
