@@ -356,15 +356,15 @@ namespace VirtualInfrastructure.Utils
 
          if (clientXml1 != null && clientXml2 !=null)
          {
-            if (clientXml1.ExpectedClientVersion.CompareTo(clientXml2.ExpectedClientVersion) == 0 ||
+            if (clientXml1.ExpectedClientVersion.CompareTo(clientXml2.ExpectedClientVersion) == 0 &&
                ((clientXml1.ExpectedClientVersion.Equals(clientXml2.ExpectedClientVersion) &&
-                 clientXml1.ExpectedClientPatchVersion.CompareTo(clientXml2.ExpectedClientPatchVersion) == 0)))
+                 Comparer<Version>.Default.Compare(clientXml1.ExpectedClientPatchVersion, clientXml2.ExpectedClientPatchVersion) == 0)))
             {
                return 0;
             }
             else if (clientXml1.ExpectedClientVersion.CompareTo(clientXml2.ExpectedClientVersion) > 0 ||
                       (clientXml1.ExpectedClientVersion.Equals(clientXml2.ExpectedClientVersion) &&
-                       clientXml1.ExpectedClientPatchVersion.CompareTo(clientXml2.ExpectedClientPatchVersion) > 0))
+                       Comparer<Version>.Default.Compare(clientXml1.ExpectedClientPatchVersion, clientXml2.ExpectedClientPatchVersion) > 0))
             {
                return 1;
             }
