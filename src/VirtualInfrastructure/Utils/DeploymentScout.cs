@@ -399,10 +399,16 @@ namespace VirtualInfrastructure.Utils {
                   var agent = (DiscoveryAgent)agentDomain.CreateInstanceAndUnwrap(Assembly.GetExecutingAssembly().FullName, typeof(DiscoveryAgent).FullName,
                      false, BindingFlags.Default, null, new object[] { BaseDeploymentDir }, null, null, (Evidence)null);
                   foreach (var fi in _toAdd) {
-                     // One file that is not a loadable assembly makes LoadFile throw. That ends
-                     // the whole inspection, and the domain is still unloaded by the finally
-                     // block.
-                     toReturn.Add(agent.GetUnitMetadata(fi));
+                     // One file that is not a loadable assembly makes LoadFile throw. That file
+                     // is then recorded without versions and the inspection goes on; the domain
+                     // is still unloaded by the finally block.
+                     try {
+                        toReturn.Add(agent.GetUnitMetadata(fi));
+                     } catch (BadImageFormatException) {
+                        toReturn.Add(UnitMetadata.Create(BaseDeploymentDir, fi, null, null, null));
+                     } catch (IOException) {
+                        toReturn.Add(UnitMetadata.Create(BaseDeploymentDir, fi, null, null, null));
+                     }
                   }
                } finally {
                   AppDomain.Unload(agentDomain);
