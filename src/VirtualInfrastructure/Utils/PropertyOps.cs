@@ -88,7 +88,9 @@ namespace VirtualInfrastructure.Utils
             prop = PropertyByServerGivenName(daoType, propsNames[propIndex], suppressAsserts);
             // A null intermediate value makes the next GetValue throw, since the lookup needs an
             // instance.
-            daoI = prop.GetValue(daoI, null);
+            daoI = IsIndexedPropertyPath(propsNames[propIndex])
+               ? ImmediatePropertyValueByServerGivenName(daoI, propsNames[propIndex])
+               : prop.GetValue(daoI, null);
             daoType = prop.PropertyType;
             values[propIndex] = daoI;
          }
