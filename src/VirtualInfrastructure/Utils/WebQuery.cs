@@ -103,9 +103,15 @@ namespace VirtualInfrastructure.Utils
                if (strm == null)
                   return null;
 
-               // The image is decoded while the stream is still open, before the WebDownload is
-               // disposed.
-               webImg = Image.FromStream(strm);
+               // The body is copied into a memory stream that stays with the image, so the image
+               // remains usable after the WebDownload is disposed.
+               MemoryStream ms = new MemoryStream();
+               byte[] buff = new byte[DOWNLOAD_FUFFER_SIZE];
+               int bytesRead = 0;
+               while ((bytesRead = strm.Read(buff, 0, DOWNLOAD_FUFFER_SIZE)) > 0)
+                  ms.Write(buff, 0, bytesRead);
+               ms.Position = 0;
+               webImg = Image.FromStream(ms);
             }
             catch (Exception e)
             {
