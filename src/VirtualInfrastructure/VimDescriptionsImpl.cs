@@ -20,8 +20,10 @@ namespace VirtualInfrastructure {
 
       // Maps each label from EventDescription.EventCategory enum to its
       // corresponding EventDescription.EventCategory value.
-      private IDictionary<string, EventDescription.EventCategory>
+      private volatile IDictionary<string, EventDescription.EventCategory>
                mLocalizedLabelToEventCategory = null;
+
+      private readonly object mLabelMapLock = new object ();
 
       public VimDescriptionsImpl() {
          this.mEventCategories = System.Enum.GetValues(typeof(Vmomi.Event.EventDescription.EventCategory));
@@ -35,12 +37,15 @@ namespace VirtualInfrastructure {
       /// finishes.
       /// </summary>
       public void Initialize(VmomiSupport.Service service) {
-         // Don't allow re-initialize for the same service.
-         if (this.mService == service) {
-            return;
+         lock (this.mLabelMapLock) {
+            // Don't allow re-initialize for the same service.
+            if (this.mService == service) {
+               return;
+            }
+            this.mService = service;
+            this.mLocalizedLabelToEventCategory =
+               new Dictionary<string, EventDescription.EventCategory> (this.mEventCategories.Length);
          }
-         this.mService = service;
-         this.mLocalizedLabelToEventCategory.Clear ();
 
          ThreadPool.QueueUserWorkItem ((object dummy) =>
          {
@@ -54,14 +59,21 @@ namespace VirtualInfrastructure {
       /// one unmapped.
       /// </summary>
       private void FillReverseDictionary () {
+         var service = this.mService;
+         var map = new Dictionary<string, EventDescription.EventCategory> (this.mEventCategories.Length);
          try {
             foreach (EventDescription.EventCategory enumValue in this.mEventCategories) {
                var enumName = TypeOps.ServerGivenEnumName (enumValue);
                var label = this.GetLocalizedEventCategoryLabel (enumName);
-               this.mLocalizedLabelToEventCategory.Add (label, enumValue);
+               map.Add (label, enumValue);
             }
          } catch (Exception e) {
             Log.Trace(e);
+         }
+         lock (this.mLabelMapLock) {
+            if (this.mService == service) {
+               this.mLocalizedLabelToEventCategory = map;
+            }
          }
       }
 
