@@ -426,9 +426,12 @@ namespace VmomiSupport
          AlarmDataInternal data = null;
          bool found;
 
-         // Read without the _alarmsData lock while other paths lock it; updates for alarms not in
+         // Read under the _alarmsData lock like the other paths; updates for alarms not in
          // the cache are ignored.
-         found = _alarmsData.TryGetValue(alarm, out data);
+         lock(_alarmsData)
+         {
+            found = _alarmsData.TryGetValue(alarm, out data);
+         }
         
          if (found)
          {
@@ -448,7 +451,10 @@ namespace VmomiSupport
                AlarmDataInternal data = null;
                bool found;
 
-               found = _alarmsData.TryGetValue(alarm, out data);
+               lock(_alarmsData)
+               {
+                  found = _alarmsData.TryGetValue(alarm, out data);
+               }
                
                // An alarm that gained a listener again since it was queued is kept; entries
                // already removed from the cache are skipped.
@@ -547,22 +553,25 @@ namespace VmomiSupport
          }
 
          List<Vmomi.Alarm.Alarm> removedList = new List<Vmomi.Alarm.Alarm>();
-         // The keys are snapshotted, but this method does not take the _alarmsData lock, so it
-         // should not run at the same time as AddListener or OnTimerElapsed.
-         List<Vmomi.Alarm.Alarm> alarmKeyList = new List<Vmomi.Alarm.Alarm>(_alarmsData.Keys);
-      
-         foreach (Vmomi.Alarm.Alarm alarm in alarmKeyList)
+         // The keys are snapshotted and walked under the _alarmsData lock, like AddListener and
+         // OnTimerElapsed.
+         lock(_alarmsData)
          {
-            AlarmDataInternal data = null;
-            bool found;
-            found = _alarmsData.TryGetValue(alarm, out data);
-               
-            if (found)
+            List<Vmomi.Alarm.Alarm> alarmKeyList = new List<Vmomi.Alarm.Alarm>(_alarmsData.Keys);
+      
+            foreach (Vmomi.Alarm.Alarm alarm in alarmKeyList)
             {
-               data.RemoveListener(handler);
-               if (!data.HasListeners)
+               AlarmDataInternal data = null;
+               bool found;
+               found = _alarmsData.TryGetValue(alarm, out data);
+               
+               if (found)
                {
-                  removedList.Add(alarm);
+                  data.RemoveListener(handler);
+                  if (!data.HasListeners)
+                  {
+                     removedList.Add(alarm);
+                  }
                }
             }
          }
@@ -587,7 +596,11 @@ namespace VmomiSupport
          get
          {
             AlarmDataInternal data = null;
-            bool found = _alarmsData.TryGetValue(alarm, out data);
+            bool found;
+            lock(_alarmsData)
+            {
+               found = _alarmsData.TryGetValue(alarm, out data);
+            }
             if (found)
             {
                return data;
