@@ -6,6 +6,7 @@ namespace VmomiSupport.Certificate
    public class SSLSettingsImpl : SSLSettings
    {
       VcService _service;
+      bool _ignoreCertificates = true;
 
       public SSLSettingsImpl(VcService service)
       {
@@ -16,10 +17,10 @@ namespace VmomiSupport.Certificate
          get
          {
             if (_service.Inventory.IsSingleHost)
-               return true;
+               return _ignoreCertificates;
             return false; 
          }
-         set {}
+         set { _ignoreCertificates = value; }
       }
    }
 }
