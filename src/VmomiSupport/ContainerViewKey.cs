@@ -82,9 +82,9 @@ namespace VmomiSupport
 
          foreach (System.Type t in _typeArray)
          {
-            // Order-dependent: types [A,B] and [B,A] hash differently, so arrays that are
-            // equivalent regardless of order could land in different buckets.
-            hash = 31 * hash + ((t == null) ? 0 : t.GetHashCode());
+            // Order-independent: types [A,B] and [B,A] hash the same, so arrays that are
+            // equivalent regardless of order land in the same bucket.
+            hash = unchecked(hash + ((t == null) ? 0 : t.GetHashCode()));
          }
          return hash;
       }
