@@ -172,8 +172,29 @@ namespace VmomiSupport
                {
                   containerView = mi.ReturnValue as Vmomi.View.ContainerView;
 
-                  // If a blocking creation already added this key, Add throws inside the callback.
-                  AddToRepository(key, containerView);
+                  // If a blocking creation already added this key, its live view is kept and handed on.
+                  if (_cvRefDictionary.ContainsKey(key))
+                  {
+                     Vmomi.View.ContainerView existing = _cvRefDictionary[key].Target as Vmomi.View.ContainerView;
+
+                     if (existing != null)
+                     {
+                        if (containerView != null)
+                        {
+                           containerView.Destroy();
+                        }
+                        containerView = existing;
+                     }
+                     else
+                     {
+                        RemoveFromRepository(key);
+                        AddToRepository(key, containerView);
+                     }
+                  }
+                  else
+                  {
+                     AddToRepository(key, containerView);
+                  }
                }
 
                // invoke all waithandlers
