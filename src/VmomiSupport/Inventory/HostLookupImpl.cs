@@ -38,12 +38,13 @@ namespace VmomiSupport.Inventory {
 
 
       /// <summary>
-      /// A pool without a compute resource passes null on to this[cr], which dereferences it.
+      /// A pool without a compute resource yields null.
       /// </summary>
       public HostSystem this[ResourcePool pool] {
          get {
 
             ComputeResource cr = mInventory.ComputeResourceFor[pool];
+            if (cr == null) return null;
             return this[cr];
          }
       }
