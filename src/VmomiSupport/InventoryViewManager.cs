@@ -215,12 +215,14 @@ namespace VmomiSupport
                      {
                         // Passing through Opened resets the charge count and the cancel flag, so a
                         // close that was requested while pending starts its age count from now.
+                        bool openCancelled = status.OpenCancelled;
                         status.State = ContainerState.Opened;
                         // OpenCancelled is read before the state change above clears it. Reorder
                         // these lines and a cancelled open would stay open.
-                        if(status.OpenCancelled)
+                        if(openCancelled)
                         {
                            status.State = ContainerState.CloseRequested;
+                           mCloseFolderTimer.Start();
                         }
                      }
                   }
@@ -823,6 +825,7 @@ namespace VmomiSupport
                         }
                         // The parent stays CloseRequested and is checked again on the next timer
                         // tick.
+                        leftoverRequests = true;
                         continue;
                      }
                      // The state moves to CloseSent before the server call, so a reopen in the
@@ -837,7 +840,7 @@ namespace VmomiSupport
                }
             }
             // The timer keeps running only while some request is waiting for its age or churn
-            // condition. Requests that were skipped above for recently opened descendants do not
+            // condition. Requests that were skipped above for recently opened descendants also
             // set this flag.
             if(!leftoverRequests)
             {
