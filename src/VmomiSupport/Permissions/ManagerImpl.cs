@@ -632,6 +632,9 @@ namespace VmomiSupport.Permissions
                      {
                               MethodNameArray methodArr = changedProperty.Val as MethodNameArray;
                               // compute new value based on changedProperty
+                              if (!Contains(changedEntity)) { // entity not already being tracked
+                                 mService.Inventory.GetNode(changedEntity);
+                              }
                               SetupMethodPermissions(changedEntity, methodArr);
 
                               // Add it to return value
@@ -823,18 +826,16 @@ namespace VmomiSupport.Permissions
             if (methodInfo.Method == null)
             {
                EntityDisabilityUpdateInfo disableInfo = mDisabledMethods[methodInfo.Entity];
-               // Not null-checked. This assumes the entity is still in mDisabledMethods, because
-               // SetupMethodPermissions and ProcessMethodDisabilityChange add the key only for
-               // entities they have just updated.
-               disableInfo.NotifyListeners();
+               // The entity may have left mDisabledMethods since the key was queued, for example
+               // through a topology change, in which case there is no one to notify.
+               if (disableInfo != null) { disableInfo.NotifyListeners(); }
             }
             else
             {
-               // Not null-checked. The key is assumed to still be registered, because
-               // PopulateModifiedMethodPermsFromDelta adds only keys it found in
-               // mEntityMethodPerms.
+               // The key may have been unregistered since it was queued, by a topology change or
+               // by removal of its last handler, in which case there is no one to notify.
                MethodInvocabilityUpdateInfo info = mEntityMethodPerms[methodInfo];
-               info.NotifyListeners();
+               if (info != null) { info.NotifyListeners(); }
             }
          }
       }
