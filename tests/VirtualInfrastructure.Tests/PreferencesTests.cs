@@ -21,6 +21,7 @@ namespace VirtualInfrastructure.Tests
             prefs["title"] = "Hosts & <Clusters>";
             prefs["gone"] = true;
             prefs["gone"] = null;
+            prefs["never"] = null;
             Assert.Equal(new[] { "width", "title", "gone", "gone" }, changed.ToArray());
 
             var again = ServiceManager.NewUserPreferences(new NamedStringRepository(folder));

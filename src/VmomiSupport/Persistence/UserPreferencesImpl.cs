@@ -31,7 +31,7 @@ namespace VmomiSupport.Persistence
                 {
                     _cache.Remove(key);
                 }
-                else if (!_cache.ContainsKey(key) || _cache[key] != value)
+                else if (value != null && (!_cache.ContainsKey(key) || _cache[key] != value))
                 {
                     _cache[key] = value;
                 }
