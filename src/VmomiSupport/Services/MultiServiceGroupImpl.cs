@@ -169,9 +169,15 @@ namespace VmomiSupport.Services {
             // Removals are announced before additions.
             ComputeDifferences(_participatingServices, value, out added, out removed);
             _participatingServices = new List<ServiceInternal>(value);
+            foreach (var service in removed) {
+               UpdateServerUuidMap(service, false);
+               if (SearchService != null) {
+                  SearchService.ModifyServiceCollection(service, CollectionModifyType.REMOVE);
+               }
+            }
 
-            // Only the main search service gets the new list. The uuid maps are not touched here;
-            // ServicesByUuid rebuilds lazily when counts differ.
+            // Only the main search service gets the new list. Removed services leave the uuid maps
+            // above; additions are picked up by ServicesByUuid, which rebuilds lazily when counts differ.
             AddServicesTo(SearchService);
             NotifyServicesAvailability(removed, false);
             NotifyServicesAvailability(added, true);
@@ -300,7 +306,10 @@ namespace VmomiSupport.Services {
          // The handler is posted, not called inline. The field is read when the posted delegate
          // runs, so it reflects subscriptions at that time rather than at post time.
          syncContext.Post(delegate {
-                             _serviceAddRemoveListeners(args);
+                             var listeners = _serviceAddRemoveListeners;
+                             if (listeners != null) {
+                                listeners(args);
+                             }
                           }, null);
       }
 
