@@ -131,6 +131,7 @@ namespace VmomiSupport
 					}
 				}
 
+				Cleanup();
 				mService = value;
 				Initialize();
 			}
@@ -193,6 +194,16 @@ namespace VmomiSupport
    		void Cleanup()
    		{
 			UnhookListeners();
+
+			if (mService != null)
+			{
+				lock (sExtensionManagers)
+				{
+					VcExtensionManager registered;
+					if (sExtensionManagers.TryGetValue(mService, out registered) && registered == this)
+						sExtensionManagers.Remove(mService);
+				}
+			}
 		}
 
 		void UnhookListeners()
@@ -231,7 +242,7 @@ namespace VmomiSupport
 
    		void OnDispose()
    		{
-   			UnhookListeners();
+   			Cleanup();
    		}
    	}
 }
