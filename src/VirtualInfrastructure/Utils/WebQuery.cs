@@ -106,10 +106,7 @@ namespace VirtualInfrastructure.Utils
                // The body is copied into a memory stream that stays with the image, so the image
                // remains usable after the WebDownload is disposed.
                MemoryStream ms = new MemoryStream();
-               byte[] buff = new byte[DOWNLOAD_FUFFER_SIZE];
-               int bytesRead = 0;
-               while ((bytesRead = strm.Read(buff, 0, DOWNLOAD_FUFFER_SIZE)) > 0)
-                  ms.Write(buff, 0, bytesRead);
+               strm.CopyTo(ms, DOWNLOAD_FUFFER_SIZE);
                ms.Position = 0;
                webImg = Image.FromStream(ms);
             }
