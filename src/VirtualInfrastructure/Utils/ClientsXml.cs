@@ -351,25 +351,7 @@ namespace VirtualInfrastructure.Utils
       
       public static int CompareServicesStrangely(string service1, string service2)
       {
-         ClientsXml clientXml1 = FetchIfClientsXmlExists(service1);
-         ClientsXml clientXml2 = FetchIfClientsXmlExists(service2);
-
-         if (clientXml1 != null && clientXml2 !=null)
-         {
-            if (clientXml1.ExpectedClientVersion.CompareTo(clientXml2.ExpectedClientVersion) == 0 &&
-               ((clientXml1.ExpectedClientVersion.Equals(clientXml2.ExpectedClientVersion) &&
-                 Comparer<Version>.Default.Compare(clientXml1.ExpectedClientPatchVersion, clientXml2.ExpectedClientPatchVersion) == 0)))
-            {
-               return 0;
-            }
-            else if (clientXml1.ExpectedClientVersion.CompareTo(clientXml2.ExpectedClientVersion) > 0 ||
-                      (clientXml1.ExpectedClientVersion.Equals(clientXml2.ExpectedClientVersion) &&
-                       Comparer<Version>.Default.Compare(clientXml1.ExpectedClientPatchVersion, clientXml2.ExpectedClientPatchVersion) > 0))
-            {
-               return 1;
-            }
-         }
-         return -1;
+         return ClientDllScanner.CompareService(service1, service2);
       }
    }
 }
