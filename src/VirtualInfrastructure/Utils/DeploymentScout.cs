@@ -404,9 +404,7 @@ namespace VirtualInfrastructure.Utils {
                      // is still unloaded by the finally block.
                      try {
                         toReturn.Add(agent.GetUnitMetadata(fi));
-                     } catch (BadImageFormatException) {
-                        toReturn.Add(UnitMetadata.Create(BaseDeploymentDir, fi, null, null, null));
-                     } catch (IOException) {
+                     } catch (Exception e) when (e is BadImageFormatException || e is IOException) {
                         toReturn.Add(UnitMetadata.Create(BaseDeploymentDir, fi, null, null, null));
                      }
                   }
