@@ -389,6 +389,8 @@ namespace VirtualInfrastructure.Soap {
                         // conversion and connection-error handling apply.
                         throw new WebException("Connection timeout while waiting in the queue.", WebExceptionStatus.Timeout);
                     }
+                } catch (ThreadAbortException) {
+                    // The program is ending; the request may already have returned its slot.
                 } catch (Exception ex) {
                     // A slot is released only when the wait succeeded. On a queue timeout the
                     // semaphore was never acquired, and releasing it would raise the count above
