@@ -68,8 +68,19 @@ namespace VirtualInfrastructure.Tests
             p.SubscribeForUpdates(Deltas<VirtualMachine>(q));
             Assert.Equal("+vm-30 vm-31 vm-33 -", Delta(q));
             Assert.Equal("vm-30 vm-31 vm-33", Ids(p.GetObjectSet()));
+            // a late subscriber alone catches up
+            var late = new BlockingCollection<string>();
+            p.SubscribeForUpdates(Deltas<VirtualMachine>(late));
+            Assert.Equal("+vm-30 vm-31 vm-33 -", Delta(late));
             s.Server.Data.Remove("vm-33");
             Assert.Equal("+ -vm-33", Delta(q));
+
+            // read before anyone subscribes, the provider still follows the host once subscribed
+            var read = Factory.NewPartialUpdatesObjectSetProvider<VirtualMachine>(Mo<HostSystem>(s, "host-10"), new[] { typeof(VirtualMachine) });
+            Assert.Equal("vm-30 vm-31", Ids(read.GetObjectSet()));
+            var rq = new BlockingCollection<string>();
+            read.SubscribeForUpdates(Deltas<VirtualMachine>(rq));
+            Assert.Equal("+vm-30 vm-31 -", Delta(rq));
          }
       }
 
@@ -165,6 +176,10 @@ namespace VirtualInfrastructure.Tests
             s.Server.Data.Remove("vm-31");
             while (Delta(lq) != "") { }
             Assert.Equal("", Ids(live.GetObjectSet()));
+            // the full set goes out even when the last item has gone
+            Assert.Equal("template-linux", Delta(q));
+            s.Server.Data.Remove("vm-33");
+            Assert.Equal("", Delta(q));
          }
       }
 

@@ -220,6 +220,7 @@ namespace VirtualInfrastructure.ObjectSetProvider
       #region members
       private ContainerView _containerView;
       private bool _creatingContainerView;
+      private bool _filterCreated;
       #endregion members
 
       /// <summary>
@@ -265,7 +266,16 @@ namespace VirtualInfrastructure.ObjectSetProvider
             //we have created our objectview earlier or are in the process of creating one
             if (_isContainerEntitiesCachePopulated)
             {
-               Notify(_containerEntitiesCache, _emptyList);
+               // Only the new handler catches up; the others already hold the set.
+               if (notifyHandler != null)
+               {
+                  notifyHandler(new DeltaObjectSetChangeEventArgs<T>(_containerEntitiesCache, _emptyList));
+               }
+            }
+            else if (!_creatingContainerView && !_filterCreated)
+            {
+               // A view that GetObjectSet made before the first subscription has no filter yet.
+               OnContainerViewCreated(_containerView);
             }
             //else wait to receive objectarray event if we are in the process of creating our objectview
             return;
@@ -322,6 +332,7 @@ namespace VirtualInfrastructure.ObjectSetProvider
       protected override void CleanupAfterLastListenerRemoval()
       {
          base.CleanupAfterLastListenerRemoval();
+         _filterCreated = false;
          try
          {
             DestroyContainerView(ref _containerView);
@@ -372,6 +383,7 @@ namespace VirtualInfrastructure.ObjectSetProvider
          if (containerView == null) return;
          _containerView = containerView;
          CreateFilter(OnObjectArrayUpdate);
+         _filterCreated = true;
       }
 
       private void DestroyContainerView(ref Vmomi.View.ContainerView cv)

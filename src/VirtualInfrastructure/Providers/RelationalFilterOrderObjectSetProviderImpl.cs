@@ -53,6 +53,11 @@ namespace VirtualInfrastructure.Providers
       /// </summary>
       private readonly Dictionary<T, ObjectView<T>> _referenceObjects =
           new Dictionary<T, ObjectView<T>>();
+      /// <summary>
+      /// Guards the cache and the relations, which the property collector thread changes while
+      /// callers read them.
+      /// </summary>
+      private readonly object _cacheLock = new object();
 
       /// <summary>
       /// Records which item a relation belongs to and the property that holds the reference, so
@@ -383,36 +388,42 @@ namespace VirtualInfrastructure.Providers
       // The OnUpdate is called from the PC thread. Want it to be responsive.
       private void OnUpdate(FilterUpdateArray fUpdates)
       {
-         // Runs on the property collector thread and changes the cache without locking. The merge
-         // and the notification below run after the whole batch has been applied.
-         foreach (FilterUpdate fUpdate in fUpdates)
+         // Runs on the property collector thread and changes the cache under the cache lock. The
+         // merge and the notification below run after the whole batch has been applied; the
+         // subscribers are called outside the lock, with a copy of the result set.
+         List<ObjectView<T>> resultSet;
+         lock (_cacheLock)
          {
-            ObjectUpdateArray oUpdates = fUpdate.ObjectSet;
-
-            foreach (ObjectUpdate oUpdate in oUpdates)
+            foreach (FilterUpdate fUpdate in fUpdates)
             {
-               switch (oUpdate.Kind_)
+               ObjectUpdateArray oUpdates = fUpdate.ObjectSet;
+
+               foreach (ObjectUpdate oUpdate in oUpdates)
                {
-                  case ObjectUpdate.Kind.Enter:
-                     AddToCache(oUpdate);
-                     break;
-                  case ObjectUpdate.Kind.Modify:
-                     UpdateCache(oUpdate);
-                     break;
-                  case ObjectUpdate.Kind.Leave:
-                     DeleteFromCache(oUpdate);
-                     break;
+                  switch (oUpdate.Kind_)
+                  {
+                     case ObjectUpdate.Kind.Enter:
+                        AddToCache(oUpdate);
+                        break;
+                     case ObjectUpdate.Kind.Modify:
+                        UpdateCache(oUpdate);
+                        break;
+                     case ObjectUpdate.Kind.Leave:
+                        DeleteFromCache(oUpdate);
+                        break;
+                  }
                }
             }
+
+            // Merge reference objects (that are created to get updates for reference view objects) 
+            MergeReferenceObjects(_referenceObjects, _joinSet, _resultSet);
+
+            _cachePopulated = true;
+            resultSet = new List<ObjectView<T>>(_resultSet.Values);
          }
 
-         // Merge reference objects (that are created to get updates for reference view objects) 
-         MergeReferenceObjects(_referenceObjects, _joinSet, _resultSet);
-
          // Notify
-         bool firstUpdate = !_cachePopulated;
-         _cachePopulated = true;
-         Notify(_resultSet.Values, firstUpdate);
+         Notify(resultSet);
       }
 
       private void MergeReferenceObjects(IDictionary<T, ObjectView<T>> referenceObjects,
@@ -486,11 +497,14 @@ namespace VirtualInfrastructure.Providers
 
       private void FlushCache()
       {
-         _cachePopulated = false;
-         _resultSet.Clear();
+         lock (_cacheLock)
+         {
+            _cachePopulated = false;
+            _resultSet.Clear();
 
-         _referenceObjects.Clear();
-         _joinSet.Clear();
+            _referenceObjects.Clear();
+            _joinSet.Clear();
+         }
       }
 
       private static void UpdateItemInternal(IDictionary<T, ObjectView<T>> resultSet, T managedObject, Change change)
@@ -512,17 +526,14 @@ namespace VirtualInfrastructure.Providers
          }
       }
 
-      private void Notify(IEnumerable<ObjectView<T>> resultSet, bool firstUpdate)
+      private void Notify(IEnumerable<ObjectView<T>> resultSet)
       {
          ReadOnlySet<ObjectView<T>> objList = ApplyFilter(resultSet);
-         // After the first update, an empty filtered result sends no event, so subscribers only
-         // hear about sets that are not empty.
-         if (firstUpdate || objList.Count > 0)
-         {
-            ObjectSetEventArgs<ObjectView<T>> args = new ObjectSetEventArgs<ObjectView<T>>(objList, null);
+         // Every update sends the whole filtered set, so an empty one tells subscribers that the
+         // last item went.
+         ObjectSetEventArgs<ObjectView<T>> args = new ObjectSetEventArgs<ObjectView<T>>(objList, null);
 
-            OnObjectSetChanged(args);
-         }
+         OnObjectSetChanged(args);
       }
 
       private void CreateFilter()
@@ -571,7 +582,12 @@ namespace VirtualInfrastructure.Providers
          {
             // Someone subscribed for OSP updates after the cache has been populated --
             // so notify that subscriber with all objects currently in cache
-            Notify(_resultSet.Values, true);
+            List<ObjectView<T>> resultSet;
+            lock (_cacheLock)
+            {
+               resultSet = new List<ObjectView<T>>(_resultSet.Values);
+            }
+            Notify(resultSet);
          }
          else
          {
@@ -610,9 +626,12 @@ namespace VirtualInfrastructure.Providers
             // the relations first, because BuildFilterSpec reads them.
             if (!CollectionUtils.AreEqual(_propertiesToRetrieve, value))
             {
-               _propertiesToRetrieve = value;
+               lock (_cacheLock)
+               {
+                  _propertiesToRetrieve = value;
 
-               InitRelations();
+                  InitRelations();
+               }
 
                if (_filterExists)
                {
@@ -636,10 +655,13 @@ namespace VirtualInfrastructure.Providers
       {
          // With a populated cache no server call is made; otherwise a one-shot retrieval runs that
          // does not fill the cache.
-         if (_cachePopulated)
+         lock (_cacheLock)
          {
-            ReadOnlySet<ObjectView<T>> resultView = ApplyFilter(_resultSet.Values);
-            return resultView;
+            if (_cachePopulated)
+            {
+               ReadOnlySet<ObjectView<T>> resultView = ApplyFilter(_resultSet.Values);
+               return resultView;
+            }
          }
          return RetrieveData();
       }
