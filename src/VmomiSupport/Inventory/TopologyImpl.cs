@@ -90,8 +90,9 @@ namespace VmomiSupport.Inventory
             if (oldUpdatesManager != null && oldService != null)
             {
                oldService.DestroyUpdatesManager(oldUpdatesManager);
-               _updatesManager = null;
             }
+            // Either way the old manager is not used for the new service.
+            _updatesManager = null;
 
             _service = value;
 
@@ -758,11 +759,16 @@ namespace VmomiSupport.Inventory
             _changeListeners += value;
             if (_isCachePopulated)
             {
-               // The key list is copied only if the listener indexes into it. It is disposed right
-               // after the call, so a listener that keeps the list and uses it later gets
-               // InvalidOperationException.
+               // The keys are taken under the lock the update thread changes them under. The list
+               // is disposed right after the call, so a listener that keeps the list and uses it
+               // later gets InvalidOperationException.
+               List<ManagedEntity> keys;
+               lock (this)
+               {
+                  keys = new List<ManagedEntity>(_entityInfo.Keys);
+               }
                using (LazyCopyReadOnlyList<ManagedEntity> entitiesAdded =
-                     new LazyCopyReadOnlyList<ManagedEntity>(_entityInfo.Keys)
+                     new LazyCopyReadOnlyList<ManagedEntity>(keys)
                   )
                {
                   var args = new TopologyChangeEventArgs();
@@ -1155,11 +1161,11 @@ namespace VmomiSupport.Inventory
                // caller received from UplinkPortgroupsOf.
                dvsNode.UplinkPortgroups.Append(uplinkPortgroup);
             }
-            else if (operation == Vmomi.Core.PropertyCollector.Change.Op.remove ||
-                     operation == Vmomi.Core.PropertyCollector.Change.Op.indirectRemove)
+            else if ((operation == Vmomi.Core.PropertyCollector.Change.Op.remove ||
+                      operation == Vmomi.Core.PropertyCollector.Change.Op.indirectRemove) &&
+                     dvsNode.UplinkPortgroups != null)
             {
-               // A removal is only applied when an array exists. If none was ever stored, the call
-               // reaches a null array.
+               // A removal is only applied when an array exists.
                dvsNode.UplinkPortgroups.Remove(uplinkPortgroup);
             }
          }
