@@ -480,6 +480,9 @@ namespace VmomiSupport
              mTopology.ErrorListeners -= OnTopologyError;
              mTopology.Dispose();
              }
+          // A later activation builds the inventory afresh.
+          mRoot = null;
+          mPopulated = false;
           }
        }
      #endregion Startup Cleanup Helpers
@@ -1001,6 +1004,11 @@ namespace VmomiSupport
            // they were before this update. For an enter it may still be null here, and
            // AddInventoryNode replaces it.
            InventoryTreeNodeInternal node = NodeFromCache(update.Obj);
+           // A leave for an object in neither cache (see the first pass) has nothing to remove.
+           if (node == null && update.Kind_ == ObjectUpdate.Kind.Leave)
+              {
+              continue;
+              }
            object callbackData = BeforeNodeUpdateProcessed(node);
 
            // ok, we need to modify our inventory struct according to what kind

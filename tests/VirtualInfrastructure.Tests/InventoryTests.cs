@@ -97,6 +97,13 @@ namespace VirtualInfrastructure.Tests
             Assert.True(events.TryTake(out e, 10000));
             Assert.Equal("removed newer-vm", e);
             Assert.Null(Child(vmFolder, "newer-vm"));
+
+            // deactivated, as a relogin does, it is built afresh when activated again
+            inv.Activated = false;
+            Assert.False(inv.IsPopulated);
+            Assert.Null(inv.Root);
+            Load(inv);
+            Assert.NotSame(root, inv.Root);
          }
       }
 
