@@ -106,6 +106,11 @@ namespace VmomiSupport
                {
                   if (change.Op_ == PropertyCollector.Change.Op.add)
                   {
+                     // A whole-property change may have left no list to add to.
+                     if (mDatastores == null)
+                     {
+                        mDatastores = new DatastoreArray();
+                     }
                      mDatastores.Append((Datastore)change.Val);
                   }
                   else if (change.Op_ == PropertyCollector.Change.Op.remove ||
@@ -206,6 +211,10 @@ namespace VmomiSupport
                {
                   if (change.Op_ == PropertyCollector.Change.Op.add)
                   {
+                     if (mNetworks == null)
+                     {
+                        mNetworks = new NetworkArray();
+                     }
                      mNetworks.Append((Network)change.Val);
                   }
                   else if (change.Op_ == PropertyCollector.Change.Op.remove ||
