@@ -182,26 +182,26 @@ namespace VirtualInfrastructure {
          }
       }
 
+      // The lookups below may cache what they derive, so they take the writer lock.
       private static Type CsType(String vmodlTypeName, bool silent = false) {
-         using (_lock.ReaderLock) {
+         using (_lock.WriterLock) {
             Type ret = Vmodl2CsTypes[vmodlTypeName];
             // The primitive table maps ManagedObject to "ManagedObjectReference" but its array
             // entry is keyed "vmodl.ManagedObject[]", so the wire array name is special-cased
             // here.
             if (vmodlTypeName == "ManagedObjectReference[]") ret = typeof(ManagedObjectArray);
             // Unknown array names are resolved from the element type: "Foo[][]" looks up "Foo",
-            // then asks for the .NET type whose full name is the element's full name followed by
-            // "ArrayArray".
+            // then asks the element's assembly for the .NET type whose full name is the element's
+            // full name followed by "ArrayArray".
             if ((ret == null) && vmodlTypeName.EndsWith(VMODL_ARRAY_SUFFIX)) {
                String typeName = vmodlTypeName.FirstWord('[') as String;
                Type baseType = Vmodl2CsTypes[typeName];
                if (baseType != null) {
                   String arraylessName = vmodlTypeName.Substring(typeName.Length) as String;
                   String fulleName = baseType.FullName + arraylessName.Replace(VMODL_ARRAY_SUFFIX, CS_ARRAY_SUFFIX);
-                  ret = Type.GetType(fulleName);
-                  // The result is cached even when Type.GetType returned null, so a failed lookup
-                  // stays null on later calls. This writes to the table while holding only the
-                  // reader lock.
+                  ret = baseType.Assembly.GetType(fulleName);
+                  // The result is cached even when the lookup returned null, so a failed lookup
+                  // stays null on later calls.
                   Vmodl2CsTypes[vmodlTypeName] = ret;
                }
             }
@@ -228,15 +228,13 @@ namespace VirtualInfrastructure {
       }
 
       public static String VmodlName(Type type) {
-         using (_lock.ReaderLock) {
-            String ret = VmodlName2(type);
-            Diagnostics.Assert(ret != null, "Type " + type.FullName + " not recognized");
-            return ret;
-         }
+         String ret = VmodlName2(type);
+         Diagnostics.Assert(ret != null, "Type " + type.FullName + " not recognized");
+         return ret;
       }
 
       public static String VmodlName2(Type type) {
-         using (_lock.ReaderLock) {
+         using (_lock.WriterLock) {
             String ret = Cs2VmodlTypes[type];
             if (ret == null) {
                Type elementType = type;
@@ -253,8 +251,7 @@ namespace VirtualInfrastructure {
                // nothing is cached for them.
                if (ret == null) return null;
                ret += suffix;
-               // Caches the derived name under the reader lock so the walk runs once per array
-               // type.
+               // Caches the derived name so the walk runs once per array type.
                Cs2VmodlTypes[type] = ret;
             }
             return ret;
@@ -262,7 +259,7 @@ namespace VirtualInfrastructure {
       }
 
       public static MethodName CsMethodName(String vmodlMethodName) {
-         using (_lock.ReaderLock) {
+         using (_lock.WriterLock) {
             MethodName mn = CsMethodNames[vmodlMethodName];
             if (mn == null) {
                VirtualInfrastructure.Utils.Log.Trace("Received unknown method name: " + vmodlMethodName, "Vmodl");
@@ -319,9 +316,7 @@ namespace VirtualInfrastructure {
       // the assumage here is that the method name will not suffer overloading
       //
       public static String QualifiedVmodlName(System.Reflection.MethodInfo mi) {
-         using (_lock.ReaderLock) {
-            return TypeTransform.VmodlName(mi.DeclaringType) + "." + VmodlName(mi);
-         }
+         return TypeTransform.VmodlName(mi.DeclaringType) + "." + VmodlName(mi);
       }
 
       public static String OutputName(System.Reflection.MethodInfo mi) {
