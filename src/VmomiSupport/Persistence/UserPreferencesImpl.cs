@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml;
 using VirtualInfrastructure.Utils;
@@ -99,6 +100,7 @@ namespace VmomiSupport.Persistence
             reader.Read();
 
             BinaryFormatter bf = new BinaryFormatter();
+            bf.Binder = new PlainValuesBinder();
             byte[] buf = new byte[1024];
 
             while (reader.NodeType == XmlNodeType.Element && reader.Name == PREFERENCE_NODE_NAME)
@@ -129,6 +131,25 @@ namespace VmomiSupport.Persistence
             }
             reader.Close();
             return dictionary;
+        }
+
+        /// <summary>
+        /// Stored data is read back only as plain values (numbers, text, dates and arrays of
+        /// them); any other type named in it is refused rather than created.
+        /// </summary>
+        private sealed class PlainValuesBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = typeof(object).Assembly.GetType(typeName);
+                Type plain = (type != null && type.IsArray) ? type.GetElementType() : type;
+                if (plain == null || !(plain.IsPrimitive || plain == typeof(string) || plain == typeof(decimal) ||
+                    plain == typeof(DateTime) || plain == typeof(TimeSpan) || plain == typeof(Guid)))
+                {
+                    throw new SerializationException("A preference of type " + typeName + " is not read back");
+                }
+                return type;
+            }
         }
 
         private static string ToXml(Dictionary<string, object> map)
